@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using TurboProfessionisti;
 
 namespace TurboAruba
 {
@@ -478,8 +479,8 @@ namespace TurboAruba
             outer.Controls.Add(grid);
 
             // Da gestionale: valori iniziali, ancora modificabili prima di premere Acquisisci.
-            if (gestionale.TipoFatture == 1) radAcqEmesse.Checked = true;
-            else if (gestionale.TipoFatture == 2) radAcqRicevute.Checked = true;
+            if (gestionale.TipoFatture == 1) radAcqRicevute.Checked = true;
+            else if (gestionale.TipoFatture == 2) radAcqEmesse.Checked = true;
 
             // Values from the accounting program only preselect the controls. The user can still
             // change them before pressing Acquisisci, and 0 leaves the defaults.
@@ -648,7 +649,7 @@ namespace TurboAruba
                         // document taken as something other than an invoice, such as metadata
                         // files found inside a zip. Such documents are counted apart from the
                         // errors.
-                        if (h.CodiceCedente.Length == 0 && h.CodiceCessionario.Length == 0)
+                        if (h.CedenteIva.Length == 0 && h.CessionarioIva.Length == 0)
                         { nonF++; Log("  " + d.Nome + ": non e' una fattura elettronica (metadati o altro), ignorato"); continue; }
 
                         string cartella;

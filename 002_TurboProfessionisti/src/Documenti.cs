@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
+using System.Security.Cryptography.Pkcs;
 using System.Xml;
 
 namespace TurboProfessionisti
@@ -61,6 +63,127 @@ namespace TurboProfessionisti
 			{
 				return ricevute ? CessionarioIva : CedenteIva;
 			}
+
+			public bool Cedente(string piva) { return CedenteIva.Length > 0 && CedenteIva == piva; }
+			public bool Cessionario(string piva) { return CessionarioIva.Length > 0 && CessionarioIva == piva; }
+		}
+
+		/// <summary>Un documento letto da un file o da una voce di uno zip.</summary>
+		public class Voce
+		{
+			public string Nome;
+			public byte[] Dati;
+			public string Errore;
+		}
+
+		public static bool EstensioneUtile(string percorso)
+		{
+			string estensione = Path.GetExtension(percorso ?? "").ToLowerInvariant();
+			return estensione == ".zip" || estensione == ".xml" || estensione == ".p7m";
+		}
+
+		/// <summary>Vero se il file comincia con la firma degli zip (PK 03 04).</summary>
+		public static bool PareZip(string percorso)
+		{
+			try
+			{
+				byte[] testa = new byte[4];
+				using (FileStream fs = File.OpenRead(percorso))
+					if (fs.Read(testa, 0, 4) < 4) return false;
+				return testa[0] == 0x50 && testa[1] == 0x4B && testa[2] == 3 && testa[3] == 4;
+			}
+			catch { return false; }
+		}
+
+		/// <summary>I documenti del file: una voce per file dello zip, oppure il file stesso. Il file e' chiuso al ritorno.</summary>
+		public static List<Voce> Contenuto(string percorso)
+		{
+			List<Voce> voci = new List<Voce>();
+			string nome = Path.GetFileName(percorso);
+			try
+			{
+				if (!PareZip(percorso))
+				{
+					voci.Add(new Voce { Nome = nome, Dati = File.ReadAllBytes(percorso) });
+					return voci;
+				}
+				using (ZipArchive zip = ZipFile.OpenRead(percorso))
+					foreach (ZipArchiveEntry voce in zip.Entries)
+					{
+						// Folder entries have no name after the last separator.
+						if (voce.Name.Length == 0) continue;
+						try
+						{
+							using (Stream s = voce.Open())
+							using (MemoryStream ms = new MemoryStream())
+							{
+								s.CopyTo(ms);
+								voci.Add(new Voce { Nome = voce.FullName, Dati = ms.ToArray() });
+							}
+						}
+						catch (Exception ex) { voci.Add(new Voce { Nome = voce.FullName, Errore = ex.Message }); }
+					}
+			}
+			catch (Exception ex) { voci.Add(new Voce { Nome = nome, Errore = ex.Message }); }
+			return voci;
+		}
+
+		/// <summary>
+		/// L'XML cosi' com'e', oppure il contenuto di un P7M (DER, o Base64 con o senza cornice PEM),
+		/// senza verificare la firma.
+		/// </summary>
+		public static byte[] EstraiXml(byte[] dati, out bool firmato)
+		{
+			int p = 0;
+			if (dati.Length >= 3 && dati[0] == 0xEF && dati[1] == 0xBB && dati[2] == 0xBF) p = 3;
+			while (p < dati.Length && char.IsWhiteSpace((char)dati[p])) p++;
+			firmato = !(p < dati.Length && dati[p] == (byte)'<');
+			if (!firmato) return dati;
+
+			byte[] busta = dati;
+			// DER starts with the SEQUENCE tag 0x30; anything else is taken as Base64 text, whose
+			// PEM frame lines are dropped.
+			if (dati.Length > 0 && dati[0] != 0x30)
+			{
+				System.Text.StringBuilder corpo = new System.Text.StringBuilder();
+				foreach (string riga in System.Text.Encoding.ASCII.GetString(dati).Split('\n'))
+					if (!riga.Trim().StartsWith("-----")) corpo.Append(riga.Trim());
+				try { busta = Convert.FromBase64String(corpo.ToString()); }
+				catch { busta = dati; }
+			}
+			SignedCms firma = new SignedCms();
+			firma.Decode(busta);
+			return firma.ContentInfo.Content;
+		}
+
+		/// <summary>radice\codice\Ricevute|Emesse\anno\mese: solo il percorso, la cartella la crea chi chiama.</summary>
+		public static string Cartella(string radice, string codice, bool ricevute, DateTime data)
+		{
+			return Path.Combine(radice, codice, ricevute ? "Ricevute" : "Emesse", data.ToString("yyyy"), data.ToString("MM"));
+		}
+
+		public static string Cartella(string piva, bool ricevute, DateTime data)
+		{
+			return Cartella(@"C:\Importami", piva, ricevute, data);
+		}
+
+		/// <summary>Il nome del file senza cartella e senza .p7m, con estensione .xml.</summary>
+		public static string NomeXml(string nome)
+		{
+			string n = Path.GetFileName(nome.Replace('\\', '/'));
+			if (n.EndsWith(".p7m", StringComparison.OrdinalIgnoreCase)) n = n.Substring(0, n.Length - 4);
+			return n.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) ? n : Path.ChangeExtension(n, ".xml");
+		}
+
+		/// <summary>Sposta il file nella cartella; se il nome esiste gia' ci si aggiunge data e ora.</summary>
+		public static string SpostaIn(string file, string cartella)
+		{
+			string nome = Path.GetFileName(file);
+			string nuovo = Path.Combine(cartella, nome);
+			if (File.Exists(nuovo))
+				nuovo = Path.Combine(cartella, Path.GetFileNameWithoutExtension(nome) + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + Path.GetExtension(nome));
+			File.Move(file, nuovo);
+			return nuovo;
 		}
 
 		public static Intestazione LeggiIntestazione(string xml)

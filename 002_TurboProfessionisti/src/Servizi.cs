@@ -76,7 +76,8 @@ namespace TurboProfessionisti
 			{
 				System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
 				doc.XmlResolver = null;
-				using (System.Xml.XmlReader r = System.Xml.XmlReader.Create(x.Percorso, Documenti.ImpostazioniSicure()))
+				using (FileStream fs = File.OpenRead(x.Percorso))
+				using (System.Xml.XmlReader r = System.Xml.XmlReader.Create(fs, Documenti.ImpostazioniSicure()))
 					doc.Load(r);
 				System.Xml.XmlNode cedente = Documenti.PrimoPerNome(doc.DocumentElement, "CedentePrestatore");
 				x.PartitaIvaCedente = Documenti.CodiceDi(cedente);
@@ -180,11 +181,7 @@ namespace TurboProfessionisti
 			try
 			{
 				if (!Directory.Exists(cartella)) Directory.CreateDirectory(cartella);
-				string nuovo = Path.Combine(cartella, f.Nome);
-				if (File.Exists(nuovo))
-					nuovo = Path.Combine(cartella, Path.GetFileNameWithoutExtension(f.Nome) + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + Path.GetExtension(f.Nome));
-				File.Move(f.Percorso, nuovo);
-				return nuovo;
+				return Documenti.SpostaIn(f.Percorso, cartella);
 			}
 			catch (Exception ex)
 			{
