@@ -1,0 +1,119 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Program.Tests
+{
+    /// <summary>Cartelle di lavoro, fatture di prova e accesso ai controlli dei programmi.</summary>
+    internal static class Aiuto
+    {
+        /// <summary>Una cartella nuova, che diventa la cartella corrente: i percorsi C:\ vi finiscono dentro.</summary>
+        public static string Lavoro()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "prove-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            Environment.CurrentDirectory = d;
+            return d;
+        }
+
+        public static string Fattura(string cedente, string cessionario, string numero, string data, string descrizione = "Consulenza")
+        {
+            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>"
+                + "<p:FatturaElettronica versione=\"FPR12\" xmlns:p=\"http://ivaservizi.agenziaentrate.gov.it/docs/xsd/fatture/v1.2\">"
+                + "<FatturaElettronicaHeader>" + Soggetto("CedentePrestatore", cedente) + Soggetto("CessionarioCommittente", cessionario) + "</FatturaElettronicaHeader>"
+                + "<FatturaElettronicaBody><DatiGenerali><DatiGeneraliDocumento><TipoDocumento>TD01</TipoDocumento><Divisa>EUR</Divisa>"
+                + "<Data>" + data + "</Data><Numero>" + numero + "</Numero><ImportoTotaleDocumento>122.00</ImportoTotaleDocumento></DatiGeneraliDocumento></DatiGenerali>"
+                + "<DatiBeniServizi><DettaglioLinee><NumeroLinea>1</NumeroLinea><Descrizione>" + descrizione + "</Descrizione>"
+                + "<Quantita>1.00</Quantita><PrezzoUnitario>100.00</PrezzoUnitario><PrezzoTotale>100.00</PrezzoTotale><AliquotaIVA>22.00</AliquotaIVA></DettaglioLinee>"
+                + "<DatiRiepilogo><AliquotaIVA>22.00</AliquotaIVA><ImponibileImporto>100.00</ImponibileImporto><Imposta>22.00</Imposta></DatiRiepilogo></DatiBeniServizi>"
+                + "<Allegati><NomeAttachment>copia.pdf</NomeAttachment><Attachment>QUJD</Attachment></Allegati>"
+                + "</FatturaElettronicaBody></p:FatturaElettronica>";
+        }
+
+        static string Soggetto(string ruolo, string piva)
+        {
+            return "<" + ruolo + "><DatiAnagrafici><IdFiscaleIVA><IdPaese>IT</IdPaese><IdCodice>" + piva + "</IdCodice></IdFiscaleIVA>"
+                + "<Anagrafica><Denominazione>Ditta " + piva + "</Denominazione></Anagrafica></DatiAnagrafici></" + ruolo + ">";
+        }
+
+        /// <summary>Firma il file con openssl (DER, oppure PEM se testo) e restituisce il .p7m.</summary>
+        public static string Firma(string xml, bool testo = false)
+        {
+            string chiavi = Path.Combine(Path.GetTempPath(), "prove-firma");
+            string cert = Path.Combine(chiavi, "c.pem"), chiave = Path.Combine(chiavi, "k.pem");
+            if (!File.Exists(cert))
+            {
+                Directory.CreateDirectory(chiavi);
+                Esegui("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout \"" + chiave + "\" -out \"" + cert + "\" -subj /CN=Prova -days 30");
+            }
+            string p7m = xml + ".p7m";
+            Esegui("openssl", "cms -sign -binary -nodetach -in \"" + xml + "\" -signer \"" + cert + "\" -inkey \"" + chiave
+                + "\" -outform " + (testo ? "PEM" : "DER") + " -out \"" + p7m + "\"");
+            return p7m;
+        }
+
+        public static string Esegui(string programma, string argomenti)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(programma, argomenti) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process p = Process.Start(psi))
+            {
+                string uscita = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, programma + " " + argomenti + ": " + uscita);
+                return uscita;
+            }
+        }
+
+        public static T Campo<T>(object oggetto, string nome)
+        {
+            return (T)oggetto.GetType().GetField(nome, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(oggetto);
+        }
+
+        public static object Chiama(object oggetto, string metodo, params object[] argomenti)
+        {
+            return oggetto.GetType().GetMethod(metodo, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(oggetto, argomenti);
+        }
+
+        /// <summary>Il clic dell'utente sul pulsante, visibile o no.</summary>
+        public static void Clic(Control pulsante)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(pulsante, new object[] { EventArgs.Empty });
+        }
+
+        /// <summary>
+        /// Esegue l'azione mentre un timer chiude la prima finestra che si apre sopra le altre
+        /// (un MessageBox o un dialogo), dopo averla passata a <paramref name="guarda"/>.
+        /// </summary>
+        public static void ConDialogo(Action azione, Action<Form> guarda, DialogResult risposta = DialogResult.OK)
+        {
+            int aperte = Application.OpenForms.Count;
+            Timer t = new Timer { Interval = 100 };
+            t.Tick += delegate
+            {
+                if (Application.OpenForms.Count <= aperte) return;
+                Form f = Application.OpenForms[Application.OpenForms.Count - 1];
+                t.Stop();
+                guarda(f);
+                f.DialogResult = risposta;
+                f.Close();
+            };
+            t.Start();
+            try { azione(); }
+            finally { t.Stop(); t.Dispose(); }
+        }
+
+        /// <summary>Tutto il testo di una finestra e dei suoi controlli.</summary>
+        public static string Testi(Control c)
+        {
+            StringBuilder sb = new StringBuilder(c.Text).Append('\n');
+            foreach (Control figlio in c.Controls) sb.Append(Testi(figlio));
+            return sb.ToString();
+        }
+    }
+}
