@@ -90,7 +90,7 @@ namespace Program.Tests
         /// Esegue l'azione mentre un timer chiude la prima finestra che si apre sopra le altre
         /// (un MessageBox o un dialogo), dopo averla passata a <paramref name="guarda"/>.
         /// </summary>
-        public static void ConDialogo(Action azione, Action<Form> guarda, DialogResult risposta = DialogResult.OK)
+        public static void ConDialogo(Action azione, Action<Form> guarda, DialogResult risposta = DialogResult.OK, Func<bool> finoA = null)
         {
             int aperte = Application.OpenForms.Count;
             Timer t = new Timer { Interval = 100 };
@@ -104,14 +104,55 @@ namespace Program.Tests
                 f.Close();
             };
             t.Start();
-            try { azione(); }
+            try { azione(); if (finoA != null) Aspetta(finoA); }
             finally { t.Stop(); t.Dispose(); }
         }
 
-        /// <summary>Tutto il testo di una finestra e dei suoi controlli.</summary>
+        /// <summary>Fa girare i messaggi della finestra finche' il lavoro in background non e' finito.</summary>
+        public static void Aspetta(Func<bool> fatto)
+        {
+            DateTime limite = DateTime.Now.AddSeconds(60);
+            while (!fatto())
+            {
+                Assert.True(DateTime.Now < limite, "tempo scaduto");
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>Il servizio di prova di stubs/HubFatture, avviato su una porta libera per la cartella data.</summary>
+        public sealed class Servizio : IDisposable
+        {
+            public const string Utente = "mario@example.it", Password = "segreta", Database = "studio", PartitaIva = "01234567890";
+            readonly Process processo;
+            public readonly string Indirizzo;
+
+            public Servizio(string cartella)
+            {
+                System.Net.Sockets.TcpListener libera = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                libera.Start();
+                int porta = ((System.Net.IPEndPoint)libera.LocalEndpoint).Port;
+                libera.Stop();
+                string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/HubFatture/bin/Debug/net48/HubFatture.exe"));
+                processo = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + porta + " \"" + cartella + "\" " + Utente + " " + Password + " " + Database + " " + PartitaIva)
+                { UseShellExecute = false, RedirectStandardOutput = true });
+                processo.StandardOutput.ReadLine();
+                Indirizzo = "http://127.0.0.1:" + porta + "/";
+            }
+
+            public void Dispose()
+            {
+                try { processo.Kill(); } catch { }
+                processo.Dispose();
+            }
+        }
+
+        /// <summary>Tutto il testo di una finestra e dei suoi controlli; di un MessageBox di Mono anche il messaggio.</summary>
         public static string Testi(Control c)
         {
             StringBuilder sb = new StringBuilder(c.Text).Append('\n');
+            FieldInfo messaggio = c.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (messaggio != null) sb.Append(messaggio.GetValue(c)).Append('\n');
             foreach (Control figlio in c.Controls) sb.Append(Testi(figlio));
             return sb.ToString();
         }

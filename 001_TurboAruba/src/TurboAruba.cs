@@ -326,9 +326,11 @@ namespace TurboAruba {
         public const string UrlUserInfoDemo      = "https://demoauth.fatturazioneelettronica.aruba.it/auth/userInfo";
         public const bool   Demo                 = false;
 
-        public static string Signin  { get { return UrlSignin;  } }
-        public static string Servizi { get { return UrlServizi; } }
-        public static string UserInfo { get { return UrlUserInfo; } }
+        // TURBOFATTURE_HUB, when set, is the base address of another HUB (for example a local stand-in).
+        static string HubAlternativo { get { return Environment.GetEnvironmentVariable("TURBOFATTURE_HUB"); } }
+        public static string Signin  { get { return HubAlternativo == null ? UrlSignin : HubAlternativo + "auth/signin";  } }
+        public static string Servizi { get { return HubAlternativo == null ? UrlServizi : HubAlternativo + "services/invoice/"; } }
+        public static string UserInfo { get { return HubAlternativo == null ? UrlUserInfo : HubAlternativo + "auth/userInfo"; } }
 
                 // Tra due tentativi di autenticazione passano almeno SecondiTraTentativi secondi.
         private static DateTime ultimoTentativo = DateTime.MinValue;

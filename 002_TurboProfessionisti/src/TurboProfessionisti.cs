@@ -87,7 +87,8 @@ namespace TurboProfessionisti
         public const int MinutiValiditaToken = 3;
         private const int SecondiMargine = 30;
 
-        public static string Base = "https://fatturazioneprofessionisti.it/REST/v1/";
+        // TURBOPROFESSIONISTI_HUB, when set, replaces the service's address (for example with a local stand-in).
+        public static string Base = Environment.GetEnvironmentVariable("TURBOPROFESSIONISTI_HUB") ?? "https://fatturazioneprofessionisti.it/REST/v1/";
         public static string UrlProvaGratis = "https://fatturazioneprofessionisti.it/prova_gratis";
         public static string UrlExportElenco = "https://fatturazioneprofessionisti.it/app/export_elenco.php";
 
