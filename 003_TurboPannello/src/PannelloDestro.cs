@@ -976,6 +976,8 @@ namespace TurboPannello
             try
             {
                 string testo = casella.Text;
+                // "(tutti)" searches for nothing, as in SoggettoAmmesso.
+                string cerca = testo.Trim() == "(tutti)" ? "" : testo;
                 // Clearing Items wipes the typed text and caret. Both are saved here and restored
                 // after the list is refilled.
                 int attesa = casella.SelectionStart;
@@ -985,7 +987,7 @@ namespace TurboPannello
                 // The "(tutti)" entry is always kept first, whatever is typed.
                 casella.Items.Add(TuttiISoggetti());
                 foreach (Soggetto s in disponibili)
-                    if (Contiene(s.Etichetta, testo) || Contiene(s.Chiave, testo))
+                    if (Contiene(s.Etichetta, cerca) || Contiene(s.Chiave, cerca))
                         casella.Items.Add(s);
                 casella.EndUpdate();
 
@@ -994,7 +996,7 @@ namespace TurboPannello
                 casella.SelectionLength = 0;
                 // The list opens only when something is typed and at least one subject matches
                 // besides "(tutti)".
-                bool aperta = testo.Trim().Length > 0 && casella.Items.Count > 1;
+                bool aperta = cerca.Trim().Length > 0 && casella.Items.Count > 1;
                 if (casella.Focused && casella.DroppedDown != aperta)
                 {
                     casella.DroppedDown = aperta;
