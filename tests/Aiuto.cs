@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -87,25 +88,33 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// Esegue l'azione mentre un timer chiude la prima finestra che si apre sopra le altre
-        /// (un MessageBox o un dialogo), dopo averla passata a <paramref name="guarda"/>.
+        /// Esegue l'azione (e aspetta <paramref name="finoA"/>) mentre un timer risponde a ogni
+        /// MessageBox che si apre, e ne restituisce i testi. Un'altra finestra che si apre sopra
+        /// passa a <paramref name="guarda"/> e si chiude; senza guarda resta aperta (si chiude da se').
         /// </summary>
-        public static void ConDialogo(Action azione, Action<Form> guarda, DialogResult risposta = DialogResult.OK, Func<bool> finoA = null)
+        public static List<string> ConDialogo(Action azione, DialogResult risposta = DialogResult.OK,
+            Func<List<string>, bool> finoA = null, Action<Form> guarda = null)
         {
+            List<string> messaggi = new List<string>();
+            HashSet<Form> chiuse = new HashSet<Form>();
             int aperte = Application.OpenForms.Count;
             Timer t = new Timer { Interval = 100 };
             t.Tick += delegate
             {
                 if (Application.OpenForms.Count <= aperte) return;
                 Form f = Application.OpenForms[Application.OpenForms.Count - 1];
-                t.Stop();
-                guarda(f);
+                // Il MessageBox di Mono e' una Form che tiene il messaggio in msgbox_text.
+                FieldInfo messaggio = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (chiuse.Contains(f) || (messaggio == null && guarda == null)) return;
+                chiuse.Add(f);
+                if (messaggio != null) messaggi.Add((string)messaggio.GetValue(f)); else guarda(f);
                 f.DialogResult = risposta;
                 f.Close();
             };
             t.Start();
-            try { azione(); if (finoA != null) Aspetta(finoA); }
+            try { azione(); if (finoA != null) Aspetta(() => finoA(messaggi)); }
             finally { t.Stop(); t.Dispose(); }
+            return messaggi;
         }
 
         /// <summary>Fa girare i messaggi della finestra finche' il lavoro in background non e' finito.</summary>
@@ -147,14 +156,15 @@ namespace Program.Tests
             }
         }
 
-        /// <summary>Tutto il testo di una finestra e dei suoi controlli; di un MessageBox di Mono anche il messaggio.</summary>
-        public static string Testi(Control c)
+        /// <summary>Il pulsante con quel testo, ovunque nella finestra.</summary>
+        public static Button Pulsante(Control dentro, string testo)
         {
-            StringBuilder sb = new StringBuilder(c.Text).Append('\n');
-            FieldInfo messaggio = c.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (messaggio != null) sb.Append(messaggio.GetValue(c)).Append('\n');
-            foreach (Control figlio in c.Controls) sb.Append(Testi(figlio));
-            return sb.ToString();
+            foreach (Control c in dentro.Controls)
+            {
+                Button trovato = c as Button != null && c.Text == testo ? (Button)c : Pulsante(c, testo);
+                if (trovato != null) return trovato;
+            }
+            return null;
         }
     }
 }

@@ -182,10 +182,8 @@ namespace Program.Tests
             File.Delete(pdf);
             using (PannelloDestro pannello = Apri(fatture))
             {
-                string avviso = null;
-                Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(pannello, "btnPdf")), f => avviso = Aiuto.Testi(f), DialogResult.OK,
-                    () => Testo(pannello, "lblSpiegazione") != "Composizione del PDF in corso...");
-                Assert.Null(avviso);
+                Assert.Empty(Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(pannello, "btnPdf")), DialogResult.OK,
+                    m => Testo(pannello, "lblSpiegazione") != "Composizione del PDF in corso..."));
                 Assert.Equal("PDF salvato in " + pdf, Testo(pannello, "lblSpiegazione"));
                 Assert.StartsWith("%PDF", File.ReadAllText(pdf));
                 File.Delete(pdf);
@@ -197,9 +195,7 @@ namespace Program.Tests
         {
             using (PannelloDestro pannello = Apri(Path.Combine(fatture, "C3.xml"), "cliente@example.it"))
             {
-                string avviso = null;
-                Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(pannello, "btnEmail")), f => avviso = Aiuto.Testi(f),
-                    DialogResult.OK, () => avviso != null);
+                string avviso = Assert.Single(Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(pannello, "btnEmail")), DialogResult.OK, m => m.Count > 0));
                 Assert.Contains("Il PDF della fattura e' negli appunti.", avviso);
                 Assert.Contains("Destinatario: cliente@example.it", avviso);
                 string allegato = Clipboard.GetFileDropList().Cast<string>().Single();

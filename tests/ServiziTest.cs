@@ -74,9 +74,7 @@ namespace Program.Tests
                 Assert.Equal(" con spazi ", password);
                 Assert.DoesNotContain("spazi", File.ReadAllText(TurboAruba.Credenziali.Percorso));
 
-                Button dimentica = Aiuto.Campo<Label>(form, "lblEsitoCred").Parent.Parent.Controls.OfType<Control>()
-                    .SelectMany(c => c.Controls.OfType<Button>()).First(b => b.Text == "Dimentica");
-                Aiuto.ConDialogo(() => Aiuto.Clic(dimentica), f => { }, DialogResult.Yes);
+                Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Pulsante(form, "Dimentica")), DialogResult.Yes);
                 Assert.False(TurboAruba.Credenziali.Esistono());
             }
         }
@@ -222,18 +220,17 @@ namespace Program.Tests
             using (Servizio hub = new Servizio(servizio))
             using (TurboProfessionisti.MainForm form = Professionisti(hub))
             {
-                string domanda = null;
-                Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(form, "btnTrasmetti")), f => domanda = Aiuto.Testi(f), DialogResult.Yes,
-                    () => domanda != null && !Aiuto.Campo<bool>(form, "invioInCorso"));
+                List<string> domande = Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(form, "btnTrasmetti")), DialogResult.Yes,
+                    m => m.Count > 0 && !Aiuto.Campo<bool>(form, "invioInCorso"));
 
-                Assert.Contains("Trasmettere allo SdI 2 fatture", domanda);
+                Assert.Contains("Trasmettere allo SdI 2 fatture", Assert.Single(domande));
                 Assert.Empty(Directory.GetFiles(emesse));
                 string trasmesse = Path.Combine(lavoro, @"C:\Rentator\FattureAttive", Servizio.PartitaIva, "Trasmesse");
                 Assert.Equal(new[] { "nuova1.xml", "nuova2.xml" }, Directory.GetFiles(trasmesse).Select(Path.GetFileName).OrderBy(f => f).ToArray());
                 Assert.Equal(2, Directory.GetFiles(servizio, "IT" + Servizio.PartitaIva + "_*.xml").Length - 1);
 
                 File.WriteAllText(Path.Combine(emesse, "scarto.txt"), "x");
-                Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(form, "btnSvuota")), f => { }, DialogResult.Yes);
+                Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(form, "btnSvuota")), DialogResult.Yes);
                 Assert.Empty(Directory.GetFiles(emesse));
             }
         }

@@ -118,7 +118,7 @@ namespace Program.Tests
                 Aiuto.Campo<TextBox>(form, "txtCartellaDownload").Text = lavoro;
                 string titolo = null;
                 string[] righe = null;
-                Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(form, "btnVisualizzaDownload")), f =>
+                Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(form, "btnVisualizzaDownload")), guarda: f =>
                 {
                     titolo = f.Text;
                     ListView elenco = f.Controls.OfType<ListView>().Single();
