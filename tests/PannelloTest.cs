@@ -18,7 +18,9 @@ namespace Program.Tests
         static readonly string Programma = Application.StartupPath;
         static readonly string Anteprima = Path.Combine(Path.GetTempPath(), "anteprima_fattura.html");
         readonly List<string> messi = new List<string>();
+        const string ChiaveChrome = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe";
         readonly string lavoro, fatture, profiloChrome;
+        readonly object chromeDiPrima;
 
         public PannelloTest()
         {
@@ -40,8 +42,11 @@ namespace Program.Tests
             File.WriteAllText(chrome, "#!/bin/sh\nexec /usr/bin/chromium --no-sandbox --disable-background-networking --disable-component-update --disable-sync"
                 + " --user-data-dir=" + profiloChrome + " \"$@\"\n");
             Aiuto.Esegui("chmod", "+x " + chrome);
-            using (RegistryKey chiave = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\chrome.exe"))
+            using (RegistryKey chiave = Registry.CurrentUser.CreateSubKey(ChiaveChrome))
+            {
+                chromeDiPrima = chiave.GetValue("");
                 chiave.SetValue("", chrome);
+            }
         }
 
         void Metti(string nome, string testo)
@@ -55,6 +60,8 @@ namespace Program.Tests
         {
             foreach (string percorso in messi) File.Delete(percorso);
             try { Aiuto.Esegui("pkill", "-f -- \"" + profiloChrome + "\""); } catch { }
+            using (RegistryKey chiave = Registry.CurrentUser.CreateSubKey(ChiaveChrome))
+                if (chromeDiPrima == null) chiave.DeleteValue("", false); else chiave.SetValue("", chromeDiPrima);
         }
 
         PannelloDestro Apri(string indicato, string destinatario = "")
