@@ -64,8 +64,8 @@ namespace TurboProfessionisti
 				return ricevute ? CessionarioIva : CedenteIva;
 			}
 
-			public bool Cedente(string piva) { return CedenteIva.Length > 0 && CedenteIva == piva; }
-			public bool Cessionario(string piva) { return CessionarioIva.Length > 0 && CessionarioIva == piva; }
+			public bool Cedente(string piva) { return CedenteIva == piva; }
+			public bool Cessionario(string piva) { return CessionarioIva == piva; }
 		}
 
 		/// <summary>Un documento letto da un file o da una voce di uno zip.</summary>
