@@ -129,6 +129,16 @@ namespace Program.Tests
             }
         }
 
+        /// <summary>Una porta di 127.0.0.1 che nessuno sta usando.</summary>
+        public static int PortaLibera()
+        {
+            System.Net.Sockets.TcpListener libera = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            libera.Start();
+            int porta = ((System.Net.IPEndPoint)libera.LocalEndpoint).Port;
+            libera.Stop();
+            return porta;
+        }
+
         /// <summary>Il servizio di prova di stubs/HubFatture, avviato su una porta libera per la cartella data.</summary>
         public sealed class Servizio : IDisposable
         {
@@ -138,10 +148,7 @@ namespace Program.Tests
 
             public Servizio(string cartella)
             {
-                System.Net.Sockets.TcpListener libera = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                libera.Start();
-                int porta = ((System.Net.IPEndPoint)libera.LocalEndpoint).Port;
-                libera.Stop();
+                int porta = PortaLibera();
                 string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/HubFatture/bin/Debug/net48/HubFatture.exe"));
                 processo = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + porta + " \"" + cartella + "\" " + Utente + " " + Password + " " + Database + " " + PartitaIva)
                 { UseShellExecute = false, RedirectStandardOutput = true });

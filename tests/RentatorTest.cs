@@ -77,11 +77,7 @@ namespace Program.Tests
         /// <summary>Un piccolo server che serve la controfigura come aggiornamento, e 404 per il resto.</summary>
         static HttpListener Server(out string indirizzo)
         {
-            System.Net.Sockets.TcpListener libera = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            libera.Start();
-            int porta = ((IPEndPoint)libera.LocalEndpoint).Port;
-            libera.Stop();
-            indirizzo = "http://127.0.0.1:" + porta + "/";
+            indirizzo = "http://127.0.0.1:" + Aiuto.PortaLibera() + "/";
             HttpListener server = new HttpListener();
             server.Prefixes.Add(indirizzo);
             server.Start();
