@@ -145,6 +145,23 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void UnCessionarioSceltoDallElencoFiltraSenzaFermareIlProgramma()
+        {
+            using (PannelloDestro pannello = Apri(fatture))
+            {
+                Aiuto.Campo<TabControl>(pannello, "schede").SelectedTab = Aiuto.Campo<TabPage>(pannello, "pagFiltri");
+                ComboBox cessionario = Aiuto.Campo<ComboBox>(pannello, "cmbCessionario");
+                Assert.Equal(3, cessionario.Items.Count);
+                // As a pick does: the refilled list would keep only "(tutti)" and the entry.
+                cessionario.DroppedDown = true;
+                cessionario.SelectedIndex = 2;
+                cessionario.DroppedDown = false;
+                Aiuto.Clic(Aiuto.Campo<Button>(pannello, "btnApplica"));
+                Assert.Equal("1 fatture su 3 corrispondono ai filtri.", Testo(pannello, "lblEsitoFiltri"));
+            }
+        }
+
+        [Fact]
         public void IlPeriodoSceltoDiventaLeDueDateELeDateRitrovanoIlPeriodo()
         {
             using (PannelloDestro pannello = Apri(fatture))

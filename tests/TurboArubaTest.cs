@@ -128,5 +128,22 @@ namespace Program.Tests
                 Assert.Equal(new[] { "nuovo.zip|2 byte", "vecchio.xml|4 byte" }, righe);
             }
         }
+
+        [Fact]
+        public void VisualizzaSuUnaCartellaCheNonEsisteLoDiceSottoSalva()
+        {
+            string mancante = Path.Combine(Aiuto.Lavoro(), "manca");
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                Aiuto.Campo<TabControl>(form, "tabs").SelectedTab = Aiuto.Campo<TabPage>(form, "pagParametri");
+                Aiuto.Campo<TextBox>(form, "txtCartellaDownload").Text = mancante;
+                Aiuto.Clic(Aiuto.Campo<Button>(form, "btnVisualizzaDownload"));
+                Label esito = Aiuto.Campo<Label>(form, "lblEsitoParam");
+                Assert.Equal("La cartella " + mancante + " non esiste.", esito.Text);
+                Assert.Same(form, esito.FindForm());
+                Assert.True(esito.Visible);
+            }
+        }
     }
 }

@@ -1406,9 +1406,8 @@ namespace TurboAruba
             lblEsitoParam.ForeColor = ColTestoTenue;
             statusRow.Controls.Add(lblEsitoParam);
             statusRow.Controls.Add(dotParam);
-            // The status row is hidden and never added to the grid. SegnalaParametri still updates
-            // its labels, but they are not shown.
-            statusRow.Visible = false;
+            grid.Controls.Add(statusRow, 0, row);
+            grid.SetColumnSpan(statusRow, 3);
 
             outer.Controls.Add(grid);
 

@@ -966,10 +966,11 @@ namespace TurboPannello
                 DropDownStyle = ComboBoxStyle.DropDown, BackColor = Color.White };
         }
 
-        // Scegliendo dall'elenco il testo cambia e si rientra qui:
-        // filtroInterno tiene a bada quel rientro.
+        // Scegliendo dall'elenco il testo cambia e si rientra qui: la voce appena scelta
+        // non ha nulla da filtrare e l'elenco resta com'e'.
         void FiltraCasella(ComboBox casella, List<Soggetto> disponibili)
         {
+            if (casella.SelectedIndex > 0 && casella.GetItemText(casella.SelectedItem) == casella.Text) return;
             // Restoring Text below raises TextChanged again. filtroInterno stops that nested call.
             if (filtroInterno) return;
             filtroInterno = true;
