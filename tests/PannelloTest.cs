@@ -206,9 +206,16 @@ namespace Program.Tests
             File.Delete(pdf);
             using (PannelloDestro pannello = Apri(fatture))
             {
-                Assert.Empty(Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(pannello, "btnPdf")), DialogResult.OK,
-                    m => Testo(pannello, "lblSpiegazione") != "Composizione del PDF in corso..."));
+                Button bottone = Aiuto.Campo<Button>(pannello, "btnPdf");
+                Assert.Empty(Aiuto.ConDialogo(() =>
+                {
+                    Aiuto.Clic(bottone);
+                    // Passando a un'altra fattura mentre Chrome lavora, PDF ed EMAIL restano spenti.
+                    Aiuto.Clic(Aiuto.Campo<Button>(pannello, "btnSuccessiva"));
+                    Assert.False(bottone.Enabled || Aiuto.Campo<Button>(pannello, "btnEmail").Enabled);
+                }, DialogResult.OK, m => Testo(pannello, "lblSpiegazione") != "Composizione del PDF in corso..."));
                 Assert.Equal("PDF salvato in " + pdf, Testo(pannello, "lblSpiegazione"));
+                Assert.True(bottone.Enabled);
                 Assert.StartsWith("%PDF", File.ReadAllText(pdf));
                 File.Delete(pdf);
             }

@@ -100,7 +100,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AggiornamentoRapidoScaricaEAvviaLAggiornamento()
+        public void AggiornamentoRapidoScaricaEAvviaSoloUnAggiornamentoFirmato()
         {
             string indirizzo;
             string scaricato = Path.Combine(Path.GetTempPath(), "RentatorPRO.exe"), registro = Path.Combine(Path.GetTempPath(), "Rentator.log");
@@ -113,9 +113,11 @@ namespace Program.Tests
                 Button aggiorna = Aiuto.Pulsante(pannello, "Aggiornamento rapido");
                 rapido.Text = indirizzo + "RentatorPRO.exe";
                 List<string> messaggi = Aiuto.ConDialogo(() => Aiuto.Clic(aggiorna), DialogResult.Yes);
-                Assert.Contains("il software Rentator NON deve essere in esecuzione", Assert.Single(messaggi));
+                Assert.Contains("il software Rentator NON deve essere in esecuzione", messaggi[0]);
                 Assert.Equal(File.ReadAllBytes(Controfigura), File.ReadAllBytes(scaricato));
-                Assert.Single(Avvii(registro));
+                // La controfigura non e' firmata (e qui Windows non verifica firme): non parte.
+                Assert.Equal("L'aggiornamento scaricato non ha una firma digitale valida e non viene avviato:\n\n" + scaricato, messaggi[1]);
+                Assert.False(File.Exists(registro));
 
                 rapido.Text = indirizzo + "manca.exe";
                 messaggi = Aiuto.ConDialogo(() => Aiuto.Clic(aggiorna), DialogResult.Yes);
@@ -136,9 +138,19 @@ namespace Program.Tests
             // Sotto Mono C:\Coge07\Rentator.accdr e' il nome di un file nella cartella corrente.
             File.WriteAllText(Path.Combine(lavoro, @"C:\Coge07\Rentator.accdr"), "origine");
             using (Rentator.PannelloUtenti pannello = Pannello())
-                Assert.StartsWith("Creati i database dei 10 utenti", Assert.Single(Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Pulsante(pannello, "Creazione UTENTI")))));
-            for (int utente = 1; utente <= 10; utente++)
-                Assert.Equal("origine", File.ReadAllText(Path.Combine(lavoro, "RentatorCLI" + utente + ".accdr")));
+            {
+                Button crea = Aiuto.Pulsante(pannello, "Creazione UTENTI");
+                Assert.StartsWith("Creati i database dei 10 utenti", Assert.Single(Aiuto.ConDialogo(() => Aiuto.Clic(crea))));
+                for (int utente = 1; utente <= 10; utente++)
+                    Assert.Equal("origine", File.ReadAllText(Path.Combine(lavoro, "RentatorCLI" + utente + ".accdr")));
+
+                // Database utente gia' presenti: senza un si' restano come sono.
+                File.WriteAllText(Path.Combine(lavoro, "RentatorCLI2.accdr"), "dati dell'utente 2");
+                Assert.StartsWith("I database degli utenti esistono gia' in:", Assert.Single(Aiuto.ConDialogo(() => Aiuto.Clic(crea), DialogResult.No)));
+                Assert.Equal("dati dell'utente 2", File.ReadAllText(Path.Combine(lavoro, "RentatorCLI2.accdr")));
+                Assert.Equal(2, Aiuto.ConDialogo(() => Aiuto.Clic(crea), DialogResult.Yes).Count);
+                Assert.Equal("origine", File.ReadAllText(Path.Combine(lavoro, "RentatorCLI2.accdr")));
+            }
         }
 
         [Fact]

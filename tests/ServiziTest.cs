@@ -220,10 +220,17 @@ namespace Program.Tests
             using (Servizio hub = new Servizio(servizio))
             using (TurboProfessionisti.MainForm form = Professionisti(hub))
             {
-                List<string> domande = Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(form, "btnTrasmetti")), DialogResult.Yes,
-                    m => m.Count > 0 && !Aiuto.Campo<bool>(form, "invioInCorso"));
+                RadioButton perCliente = Aiuto.Campo<RadioButton>(form, "radVistaCliente");
+                List<string> domande = Aiuto.ConDialogo(() => Aiuto.Clic(Aiuto.Campo<Button>(form, "btnTrasmetti")), DialogResult.Yes, m =>
+                {
+                    // Durante l'invio l'utente prova a passare alla vista per cliente.
+                    if (Aiuto.Campo<bool>(form, "invioInCorso") && perCliente.Enabled) perCliente.Checked = true;
+                    return m.Count > 0 && !Aiuto.Campo<bool>(form, "invioInCorso");
+                });
 
                 Assert.Contains("Trasmettere allo SdI 2 fatture", Assert.Single(domande));
+                foreach (ListViewItem riga in Aiuto.Campo<ListView>(form, "lstFatture").Items)
+                    Assert.StartsWith("Fattura ricevuta come ", riga.SubItems[riga.SubItems.Count - 1].Text);
                 Assert.Empty(Directory.GetFiles(emesse));
                 string trasmesse = Path.Combine(lavoro, @"C:\Rentator\FattureAttive", Servizio.PartitaIva, "Trasmesse");
                 Assert.Equal(new[] { "nuova1.xml", "nuova2.xml" }, Directory.GetFiles(trasmesse).Select(Path.GetFileName).OrderBy(f => f).ToArray());

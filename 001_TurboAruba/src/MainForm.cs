@@ -1018,7 +1018,15 @@ namespace TurboAruba
             Thread t = new Thread(delegate ()
             {
                 string riepilogo;
-                bool ok = ScaricaTutto(ricevute, perDataFattura, id, pwd, pivaImpostata, da, a, out riepilogo);
+                bool ok;
+                // Exceptions on the worker thread are turned into a failed download. Otherwise
+                // SetBusy(false) would never run and the buttons would stay disabled.
+                try { ok = ScaricaTutto(ricevute, perDataFattura, id, pwd, pivaImpostata, da, a, out riepilogo); }
+                catch (Exception e)
+                {
+                    ok = false;
+                    riepilogo = "Scarico non riuscito: " + e.Message;
+                }
 
                 BeginInvoke(new Action(delegate
                 {

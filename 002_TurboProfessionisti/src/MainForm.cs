@@ -1054,6 +1054,8 @@ namespace TurboProfessionisti
             // ConcludiTrasmissione runs on the UI thread.
             invioInCorso = true;
             SetBusy(true, "trasmissione delle fatture");
+            // Changing view would replace the rows the worker updates, so it waits for the end.
+            radVistaFile.Enabled = radVistaCliente.Enabled = false;
             SegnalaInvio("Trasmissione in corso...", ColRestore, ColDotHalf);
             Log(new string('-', 90));
             Log("=== Trasmissione allo SdI: " + quante + (quante == 1 ? " fattura ===" : " fatture ==="));
@@ -1126,6 +1128,7 @@ namespace TurboProfessionisti
                 {
                     invioInCorso = false;
                     SetBusy(false, "");
+                    radVistaFile.Enabled = radVistaCliente.Enabled = true;
                     ConcludiTrasmissione(f0, r0, s0, err);
                 });
             });

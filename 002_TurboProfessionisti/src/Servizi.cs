@@ -90,7 +90,8 @@ namespace TurboProfessionisti
 				System.Xml.XmlNode data = Documenti.PrimoPerNome(generali, "Data");
 				if (numero != null) x.Numero = numero.InnerText.Trim();
 				if (data != null) x.Data = data.InnerText.Trim();
-				x.Totale = TotaleDi(doc.DocumentElement, generali);
+				// The total is the first body's, the one the number and date come from.
+				x.Totale = TotaleDi(Documenti.PrimoPerNome(doc.DocumentElement, "FatturaElettronicaBody") ?? doc.DocumentElement, generali);
 			}
 			catch (Exception ex)
 			{
@@ -165,7 +166,7 @@ namespace TurboProfessionisti
 			string t = nome.Trim();
 			// Names made only of dots or spaces are refused, so "." or ".." cannot climb out of
 			// the root.
-			return t.Length > 0 && t.Trim('.').Length > 0;
+			return t.Length > 0 && t.Trim('.', ' ').Length > 0;
 		}
 
 		/// <summary>Sposta il file nella sua cartella delle trasmesse; se il nome esiste gia' ci si aggiunge data e ora.</summary>

@@ -1788,13 +1788,17 @@ namespace TurboPannello
         // ----------------------------------------------------------
         //  Stampa
         // ----------------------------------------------------------
+        ContextMenuStrip menuAperto;
+
         void Stampa()
         {
             // With more than one invoice in the current list, the choice between one and all is
             // offered as a menu. Otherwise the visible one prints directly.
             if (elenco.Count > 1)
             {
-                ContextMenuStrip menu = new ContextMenuStrip();
+                // The menu shown before is closed by now: it is disposed, not left to pile up.
+                if (menuAperto != null) menuAperto.Dispose();
+                ContextMenuStrip menu = menuAperto = new ContextMenuStrip();
 
                 ToolStripMenuItem visibile = new ToolStripMenuItem("STAMPA LA FATTURA VISUALIZZATA");
                 visibile.Click += (mittente, e) => StampaCorrente();
@@ -1949,7 +1953,8 @@ namespace TurboPannello
         // ----------------------------------------------------------
         void Scegli()
         {
-            ContextMenuStrip menu = new ContextMenuStrip();
+            if (menuAperto != null) menuAperto.Dispose();
+            ContextMenuStrip menu = menuAperto = new ContextMenuStrip();
 
             ToolStripMenuItem file = new ToolStripMenuItem("Scegli una fattura...");
             file.Click += (mittente, e) => ScegliFattura();
@@ -2122,6 +2127,8 @@ namespace TurboPannello
             });
         }
 
+        bool pdfInCorso;
+
         // Alla fine chiama quandoFinito con il percorso del file oppure
         // con l'errore. daTenere: va nei Download, con il numero della
         // fattura; altrimenti nella cartella temporanea.
@@ -2159,8 +2166,9 @@ namespace TurboPannello
             }
             catch (Exception ex) { quandoFinito(null, ex.Message); return; }
 
-            // PDF and EMAIL stay disabled while Chrome runs, so a second request cannot overwrite
-            // the same temporary page.
+            // PDF and EMAIL stay disabled while Chrome runs, even when another invoice is shown,
+            // so a second request cannot overwrite the same temporary page.
+            pdfInCorso = true;
             btnPdf.Enabled = false;
             btnEmail.Enabled = false;
             this.Cursor = Cursors.WaitCursor;
@@ -2174,6 +2182,7 @@ namespace TurboPannello
                 Riporta(() =>
                 {
                     this.Cursor = Cursors.Default;
+                    pdfInCorso = false;
                     btnPdf.Enabled = true;
                     btnEmail.Enabled = true;
                     quandoFinito(errore == null ? dove : null, errore);
@@ -2908,8 +2917,9 @@ namespace TurboPannello
                 + (elenco.Count < tutti.Count ? "  (da " + tutti.Count + ")" : "");
             btnPrecedente.Enabled = (indice > 0);
             btnSuccessiva.Enabled = (indice < elenco.Count - 1);
-            btnEmail.Enabled = true;
-            btnPdf.Enabled = true;
+            // While Chrome is composing a PDF, PDF and EMAIL stay disabled.
+            btnEmail.Enabled = !pdfInCorso;
+            btnPdf.Enabled = !pdfInCorso;
 
             cmbFatture.Enabled = true;
             // aggiornamentoInterno stops the combo box's SelectedIndexChanged from calling VaiA

@@ -241,10 +241,19 @@ namespace Rentator
             if (lunghezza <= 0 || offset < 0 || offset + lunghezza > dati.Length)
                 return null;
 
-            using (MemoryStream flusso = new MemoryStream(dati, offset, lunghezza))
-            using (Image origine = lunghezza > 8 && dati[offset] == 0x89 && dati[offset + 1] == 0x50
-                ? Image.FromStream(flusso)
-                : new Icon(flusso, lato, lato).ToBitmap())
+            // Un fotogramma bitmap non ha l'intestazione dell'.ico: gliela si
+            // da', con lui come unica immagine.
+            byte[] unico = new byte[22 + lunghezza];
+            Array.Copy(dati, 0, unico, 0, 4);
+            unico[4] = 1;
+            Array.Copy(dati, migliore, unico, 6, 12);
+            unico[18] = 22;
+            Array.Copy(dati, offset, unico, 22, lunghezza);
+
+            bool png = lunghezza > 8 && dati[offset] == 0x89 && dati[offset + 1] == 0x50;
+            using (MemoryStream flusso = new MemoryStream(png ? dati : unico, png ? offset : 0, png ? lunghezza : unico.Length))
+            using (Icon temporanea = png ? null : new Icon(flusso))
+            using (Image origine = png ? Image.FromStream(flusso) : temporanea.ToBitmap())
             {
                 return Ridimensiona(origine, lato);
             }
@@ -386,7 +395,8 @@ namespace Rentator
                                    MessageBoxDefaultButton.Button2) == DialogResult.Yes;
         }
 
-        // Aggiornamento rapido: scarica l'eseguibile e lo lancia.
+        // Aggiornamento rapido: scarica l'eseguibile e lo lancia, solo se
+        // la sua firma digitale risulta valida.
         private void Rapido_Click(object sender, EventArgs e)
         {
             string indirizzo = Indirizzo(campoRapido, URL_RAPIDO);
@@ -412,6 +422,13 @@ namespace Rentator
                            "\n\n" + finestra.Errore.Message);
                     return;
                 }
+            }
+
+            if (!FirmaValida(destinazione))
+            {
+                Errore("L'aggiornamento scaricato non ha una firma digitale valida " +
+                       "e non viene avviato:\n\n" + destinazione);
+                return;
             }
 
             try
@@ -452,7 +469,8 @@ namespace Rentator
         }
 
         // Copia il database di origine sui file utente 1..10 nella
-        // cartella del database di origine.
+        // cartella del database di origine; quelli che ci sono gia' si
+        // sovrascrivono solo dopo la conferma.
         private void CreazioneUtenti_Click(object sender, EventArgs e)
         {
             if (!File.Exists(ORIGINE_UTENTI))
@@ -463,6 +481,22 @@ namespace Rentator
 
             string cartellaOrigine = Path.GetDirectoryName(ORIGINE_UTENTI);
             string destinazione = null;
+
+            for (int utente = 1; utente <= NUM_UTENTI; utente++)
+            {
+                if (!File.Exists(Path.Combine(cartellaOrigine, string.Format(DB_FORMATO, utente))))
+                    continue;
+                if (MessageBox.Show(this,
+                        "I database degli utenti esistono gia' in:\n\n" + cartellaOrigine +
+                        "\n\nSovrascriverli con il database di origine? " +
+                        "I dati che contengono andranno persi.",
+                        TITOLO, MessageBoxButtons.YesNo, MessageBoxIcon.Warning,
+                        MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                {
+                    return;
+                }
+                break;
+            }
 
             Cursor = Cursors.WaitCursor;
             try
@@ -1025,5 +1059,68 @@ namespace Rentator
         private static extern int SHGetKnownFolderPath(
             [MarshalAs(UnmanagedType.LPStruct)] Guid rfid,
             uint dwFlags, IntPtr hToken, out IntPtr percorso);
+
+        // Firma Authenticode dell'eseguibile, verificata da Windows
+        // (WINTRUST_ACTION_GENERIC_VERIFY_V2, senza finestre). Dove la
+        // verifica non si puo' fare, la firma non e' valida.
+        private static readonly Guid VERIFICA_FIRMA = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+
+        private static bool FirmaValida(string percorso)
+        {
+            WintrustFileInfo file = new WintrustFileInfo();
+            file.cbStruct      = (uint)Marshal.SizeOf(typeof(WintrustFileInfo));
+            file.pcwszFilePath = percorso;
+            IntPtr puntatore = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WintrustFileInfo)));
+            Marshal.StructureToPtr(file, puntatore, false);
+            try
+            {
+                WintrustData dati = new WintrustData();
+                dati.cbStruct      = (uint)Marshal.SizeOf(typeof(WintrustData));
+                dati.dwUIChoice    = 2;   // WTD_UI_NONE
+                dati.dwUnionChoice = 1;   // WTD_CHOICE_FILE
+                dati.pFile         = puntatore;
+                return WinVerifyTrust(IntPtr.Zero, VERIFICA_FIRMA, ref dati) == 0;
+            }
+            catch
+            {
+                return false;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(puntatore, typeof(WintrustFileInfo));
+                Marshal.FreeHGlobal(puntatore);
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WintrustFileInfo
+        {
+            public uint   cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WintrustData
+        {
+            public uint   cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint   dwUIChoice;
+            public uint   fdwRevocationChecks;
+            public uint   dwUnionChoice;
+            public IntPtr pFile;
+            public uint   dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint   dwProvFlags;
+            public uint   dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd,
+            [MarshalAs(UnmanagedType.LPStruct)] Guid azione, ref WintrustData dati);
     }
 }
