@@ -241,17 +241,23 @@ namespace Rentator
             if (lunghezza <= 0 || offset < 0 || offset + lunghezza > dati.Length)
                 return null;
 
-            // Un fotogramma bitmap non ha l'intestazione dell'.ico: gliela si
-            // da', con lui come unica immagine.
-            byte[] unico = new byte[22 + lunghezza];
-            Array.Copy(dati, 0, unico, 0, 4);
-            unico[4] = 1;
-            Array.Copy(dati, migliore, unico, 6, 12);
-            unico[18] = 22;
-            Array.Copy(dati, offset, unico, 22, lunghezza);
-
             bool png = lunghezza > 8 && dati[offset] == 0x89 && dati[offset + 1] == 0x50;
-            using (MemoryStream flusso = new MemoryStream(png ? dati : unico, png ? offset : 0, png ? lunghezza : unico.Length))
+            if (!png)
+            {
+                // Un fotogramma bitmap non ha l'intestazione dell'.ico: gliela si
+                // da', con lui come unica immagine.
+                byte[] unico = new byte[22 + lunghezza];
+                Array.Copy(dati, 0, unico, 0, 4);
+                unico[4] = 1;
+                Array.Copy(dati, migliore, unico, 6, 12);
+                unico[18] = 22;
+                Array.Copy(dati, offset, unico, 22, lunghezza);
+                dati = unico;
+                offset = 0;
+                lunghezza = unico.Length;
+            }
+
+            using (MemoryStream flusso = new MemoryStream(dati, offset, lunghezza))
             using (Icon temporanea = png ? null : new Icon(flusso))
             using (Image origine = png ? Image.FromStream(flusso) : temporanea.ToBitmap())
             {
@@ -482,20 +488,17 @@ namespace Rentator
             string cartellaOrigine = Path.GetDirectoryName(ORIGINE_UTENTI);
             string destinazione = null;
 
-            for (int utente = 1; utente <= NUM_UTENTI; utente++)
+            bool esistono = false;
+            for (int utente = 1; utente <= NUM_UTENTI && !esistono; utente++)
+                esistono = File.Exists(Path.Combine(cartellaOrigine, string.Format(DB_FORMATO, utente)));
+            if (esistono && MessageBox.Show(this,
+                    "I database degli utenti esistono gia' in:\n\n" + cartellaOrigine +
+                    "\n\nSovrascriverli con il database di origine? " +
+                    "I dati che contengono andranno persi.",
+                    TITOLO, MessageBoxButtons.YesNo, MessageBoxIcon.Warning,
+                    MessageBoxDefaultButton.Button2) != DialogResult.Yes)
             {
-                if (!File.Exists(Path.Combine(cartellaOrigine, string.Format(DB_FORMATO, utente))))
-                    continue;
-                if (MessageBox.Show(this,
-                        "I database degli utenti esistono gia' in:\n\n" + cartellaOrigine +
-                        "\n\nSovrascriverli con il database di origine? " +
-                        "I dati che contengono andranno persi.",
-                        TITOLO, MessageBoxButtons.YesNo, MessageBoxIcon.Warning,
-                        MessageBoxDefaultButton.Button2) != DialogResult.Yes)
-                {
-                    return;
-                }
-                break;
+                return;
             }
 
             Cursor = Cursors.WaitCursor;
