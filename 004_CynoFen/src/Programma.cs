@@ -39,7 +39,7 @@ namespace CynoFen
 
         private Button btnInfo;
         private Button btnEsegui;
-        private System.Windows.Forms.Panel pulsanti;
+        private Panel pulsanti;
         private Label lblPiede;
 
         public PannelloCentrale()
@@ -72,7 +72,7 @@ namespace CynoFen
             corpo.Padding = new Padding(26, 22, 26, 18);
 
             // Pulsanti, accostati e centrati.
-            pulsanti = new System.Windows.Forms.Panel();
+            pulsanti = new Panel();
             pulsanti.Dock = DockStyle.Bottom;
             pulsanti.Height = 74;
             pulsanti.BackColor = ColBg;
