@@ -9,7 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Globalization;
 
 namespace TurboAruba {
-    /// <summary>Punto di ingresso. Nessun dettaglio tecnico Ã¨ mostrato all'utente.</summary>
+    /// <summary>Punto di ingresso. Nessun dettaglio tecnico è mostrato all'utente.</summary>
     static class Program {
         [STAThread]
         static void Main() {
@@ -332,7 +332,7 @@ namespace TurboAruba {
         public static string Servizi { get { return HubAlternativo == null ? UrlServizi : HubAlternativo + "services/invoice/"; } }
         public static string UserInfo { get { return HubAlternativo == null ? UrlUserInfo : HubAlternativo + "auth/userInfo"; } }
 
-                // Tra due tentativi di autenticazione passano almeno SecondiTraTentativi secondi.
+        // Tra due tentativi di autenticazione passano almeno SecondiTraTentativi secondi.
         private static DateTime ultimoTentativo = DateTime.MinValue;
         /// <summary>
         /// This gap applies to sign-in attempts only. Ordinary GET requests are not throttled.
@@ -398,14 +398,14 @@ namespace TurboAruba {
             Esito esito = new Esito();
 
             // Un tentativo troppo vicino al precedente non viene inviato all'HUB.
-            double stoPassato = (DateTime.Now - ultimoTentativo).TotalSeconds;
-            if (stoPassato < SecondiTraTentativi) {
-                int mancano = (int)Math.Ceiling(SecondiTraTentativi - stoPassato);
+            double secondiPassati = (DateTime.Now - ultimoTentativo).TotalSeconds;
+            if (secondiPassati < SecondiTraTentativi) {
+                int mancano = (int)Math.Ceiling(SecondiTraTentativi - secondiPassati);
                 esito.Ok = false;
                 esito.Temporaneo = true;
                 esito.RiprovaTra = mancano;
                 esito.Messaggio = "Tentativo troppo ravvicinato: attendere " + mancano + " secondi.";
-                if (log != null) log("  Richiesta non inviata: ultimo tentativo " + (int)stoPassato + " secondi fa.");
+                if (log != null) log("  Richiesta non inviata: ultimo tentativo " + (int)secondiPassati + " secondi fa.");
                 return esito;
             }
             // The timestamp is taken before the request goes out, so a request that then throws
@@ -419,8 +419,8 @@ namespace TurboAruba {
                           "&password=" + Uri.EscapeDataString(password);
 
             if (log != null) {
-                                log("  Ambiente : PRODUZIONE");
-                                log("  Indirizzo: POST " + url);
+                log("  Ambiente : PRODUZIONE");
+                log("  Indirizzo: POST " + url);
                 log("  Utente   : " + idUtente + "   (la password non viene mai registrata)");
             }
 
@@ -509,8 +509,8 @@ namespace TurboAruba {
                         // form falls back to 60.
                         int attesa = 60;
                         string ra = res.Headers["Retry-After"];
-                        int s2;
-                        if (!string.IsNullOrEmpty(ra) && int.TryParse(ra.Trim(), out s2) && s2 > 0) attesa = s2;
+                        int secondi;
+                        if (!string.IsNullOrEmpty(ra) && int.TryParse(ra.Trim(), out secondi) && secondi > 0) attesa = secondi;
                         esito.Temporaneo = true;
                         esito.RiprovaTra = attesa;
                         esito.Messaggio = "Troppe richieste ravvicinate: l'HUB ha sospeso temporaneamente " +
