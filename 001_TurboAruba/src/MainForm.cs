@@ -106,7 +106,7 @@ namespace TurboAruba
             if (gestionale.TipoFatture != 0 || gestionale.ModalitaAziende != 0)
                 Log("Acquisizione preimpostata dal gestionale: " +
                     (radAcqRicevute.Checked ? "fatture ricevute" : "fatture emesse") + ", " +
-                    (cmbAmbito.SelectedIndex == 1 ? "tutte le aziende" : "solo azienda in linea") + ".");
+                    (cmbAmbito.SelectedIndex == AmbitoTutteLeAziende ? "tutte le aziende" : "solo azienda in linea") + ".");
         }
 
         private void BuildUi()
@@ -630,16 +630,16 @@ namespace TurboAruba
             try { if (!Directory.Exists(radice)) Directory.CreateDirectory(radice); }
             catch (Exception e) { riepilogo = "Cartella " + radice + " non creabile: " + e.Message; return false; }
 
-            int copiate = 0, altruiSalvate = 0, nonFatture = 0, spostati = 0, lasciati = 0, nonLette = 0;
+            int copiate = 0, altrui = 0, nonFatture = 0, spostati = 0, lasciati = 0, nonLette = 0;
             foreach (string f in candidati)
             {
                 string nome = Path.GetFileName(f);
-                int fromF = 0, altroF = 0, nonF = 0, noF = 0;
+                int acquisiteDalFile = 0, altruiNelFile = 0, nonFattureNelFile = 0, nonLetteNelFile = 0;
                 foreach (Documenti.Voce d in Documenti.Contenuto(f))
                 {
                     // An entry that could not be read, or that has no data, counts as not
                     // processable. It does not stop the other entries in the same file.
-                    if (d.Errore != null || d.Dati == null) { noF++; Log("  " + nome + " > " + d.Nome + ": " + (d.Errore == null ? "contenuto vuoto" : d.Errore)); continue; }
+                    if (d.Errore != null || d.Dati == null) { nonLetteNelFile++; Log("  " + nome + " > " + d.Nome + ": " + (d.Errore == null ? "contenuto vuoto" : d.Errore)); continue; }
                     try
                     {
                         bool firmato;
@@ -650,7 +650,7 @@ namespace TurboAruba
                         // files found inside a zip. Such documents are counted apart from the
                         // errors.
                         if (h.CedenteIva.Length == 0 && h.CessionarioIva.Length == 0)
-                        { nonF++; Log("  " + d.Nome + ": non e' una fattura elettronica (metadati o altro), ignorato"); continue; }
+                        { nonFattureNelFile++; Log("  " + d.Nome + ": non e' una fattura elettronica (metadati o altro), ignorato"); continue; }
 
                         string cartella;
                         if (tutte)
@@ -660,7 +660,7 @@ namespace TurboAruba
                             // our own side: the buyer's for received invoices, the seller's for
                             // issued ones. Without that code there is nowhere to file the invoice.
                             if (codice.Length == 0)
-                            { noF++; Log("  " + d.Nome + ": manca la partita IVA del " + (ricevute ? "cessionario" : "cedente") + ", non archiviata"); continue; }
+                            { nonLetteNelFile++; Log("  " + d.Nome + ": manca la partita IVA del " + (ricevute ? "cessionario" : "cedente") + ", non archiviata"); continue; }
                             DateTime dt = h.Data;
                             // MinValue means the header had no invoice date. The file's last write
                             // time takes its place, so the year and month folder can still be
@@ -677,48 +677,48 @@ namespace TurboAruba
                             // In single-company mode only invoices whose own side matches the
                             // configured VAT number are kept. They go straight into the root
                             // folder, with no year and month folders.
-                            bool miofac = ricevute ? h.Cessionario(piva) : h.Cedente(piva);
-                            if (!miofac) { altroF++; Log("  " + d.Nome + ": non " + (ricevute ? "ricevuta da " : "emessa da ") + piva + ", lasciata"); continue; }
+                            bool nostra = ricevute ? h.Cessionario(piva) : h.Cedente(piva);
+                            if (!nostra) { altruiNelFile++; Log("  " + d.Nome + ": non " + (ricevute ? "ricevuta da " : "emessa da ") + piva + ", lasciata"); continue; }
                             cartella = radice;
                         }
 
-                        int puliti, allegati;
+                        int allegati, firme;
                         // Signature and attachments are stripped before writing. The file on disk
                         // is always the cleaned XML, never the original payload.
-                        xml = Documenti.Ripulisci(xml, out puliti, out allegati);
+                        xml = Documenti.Ripulisci(xml, out allegati, out firme);
                         if (!Directory.Exists(cartella)) Directory.CreateDirectory(cartella);
                         string outFile = Path.Combine(cartella, Documenti.NomeXml(d.Nome));
                         // WriteAllBytes overwrites an existing file with the same name, so
                         // acquiring the same invoice again replaces it rather than making a
                         // duplicate.
                         File.WriteAllBytes(outFile, xml);
-                        fromF++;
+                        acquisiteDalFile++;
                         // The Substring assumes the folder path starts with radice. It holds
                         // because Documenti.Cartella is given radice as its base, and it turns the
                         // log line into a relative path such as partita IVA\Ricevute\anno\mese.
                         Log("  " + Documenti.NomeXml(d.Nome) + (tutte ? "   -> " + cartella.Substring(radice.Length).TrimStart('\\') : "")
                             + (firmato ? "   [firma rimossa]" : "")
-                            + (puliti > 0 ? "   [" + puliti + " allegati rimossi]" : ""));
+                            + (allegati > 0 ? "   [" + allegati + " allegati rimossi]" : ""));
                     }
                     catch (Exception e)
                     {
-                        noF++;
+                        nonLetteNelFile++;
                         Log("  " + d.Nome + ": non elaborabile (" + e.Message + ")");
                     }
                 }
-                copiate = copiate + fromF;
-                altruiSalvate = altruiSalvate + altroF;
-                nonFatture = nonFatture + nonF;
-                nonLette = nonLette + noF;
+                copiate = copiate + acquisiteDalFile;
+                altrui = altrui + altruiNelFile;
+                nonFatture = nonFatture + nonFattureNelFile;
+                nonLette = nonLette + nonLetteNelFile;
 
                 // The source file moves to backup only when at least one invoice from it was
                 // written. A zip that held invoices and other documents moves as a whole, and the
                 // leftovers are only reported. A file that yielded nothing stays in the download
                 // folder.
-                if (fromF > 0)
+                if (acquisiteDalFile > 0)
                 {
                     try { Documenti.SpostaIn(f, backup); spostati++;
-                          int scartati = altroF + nonF + noF;
+                          int scartati = altruiNelFile + nonFattureNelFile + nonLetteNelFile;
                           if (scartati > 0) Log("  " + nome + ": spostato nel backup (conteneva anche " + scartati + (scartati == 1 ? " documento non acquisito" : " documenti non acquisiti") + ")"); }
                     catch (Exception e) { lasciati++; Log("  " + nome + ": copiato ma NON spostato nel backup (" + e.Message + ")"); }
                 }
@@ -733,7 +733,7 @@ namespace TurboAruba
             Log("  File spostati nel backup: " + spostati + "   rimasti in download: " + lasciati);
 
             riepilogo = copiate + (copiate == 1 ? " fattura acquisita" : " fatture acquisite")
-                      + (altruiSalvate > 0 ? ", " + altruiSalvate + " di altri soggetti" : "")
+                      + (altrui > 0 ? ", " + altrui + " di altri soggetti" : "")
                       + (nonFatture > 0 ? ", " + nonFatture + " non erano fatture" : "")
                       + (nonLette > 0 ? ", " + nonLette + " non elaborabili" : "")
                       + "; " + spostati + (spostati == 1 ? " file spostato" : " file spostati") + " nel backup"
@@ -1073,13 +1073,13 @@ namespace TurboAruba
 
             // L'HUB filtra sulla data di acquisizione, che in genere precede quella della fattura;
             // per sicurezza si interroga una finestra piu' ampia e poi si taglia per data.
-            DateTime primaX = da, dopoX = a.Date.AddDays(1).AddSeconds(-1);
+            DateTime richiestaDa = da, richiestaA = a.Date.AddDays(1).AddSeconds(-1);
             // GiorniPrima and GiorniDopo only widen the request to the hub. The exact period is
             // applied afterwards, by the filter on the chosen date.
-            if (perDataFattura) { primaX = da.AddDays(-GiorniPrima); dopoX = a.Date.AddDays(GiorniDopo).AddSeconds(-1); }
-            Log("  Interrogazione HUB dal " + primaX.ToString("dd/MM/yyyy") + " al " + dopoX.ToString("dd/MM/yyyy") + " (data di acquisizione).");
+            if (perDataFattura) { richiestaDa = da.AddDays(-GiorniPrima); richiestaA = a.Date.AddDays(GiorniDopo).AddSeconds(-1); }
+            Log("  Interrogazione HUB dal " + richiestaDa.ToString("dd/MM/yyyy") + " al " + richiestaA.ToString("dd/MM/yyyy") + " (data di acquisizione).");
 
-            List<Aruba.Fattura> elenco = Aruba.Elenco(ricevute, id, primaX, dopoX, Log, out errore);
+            List<Aruba.Fattura> elenco = Aruba.Elenco(ricevute, id, richiestaDa, richiestaA, Log, out errore);
             if (elenco == null) { riepilogo = errore; return false; }
 
             List<Aruba.Fattura> daScaricare = new List<Aruba.Fattura>();
@@ -1112,9 +1112,9 @@ namespace TurboAruba
                     byte[] xml = Documenti.EstraiXml(dati, out firmato);
                     if (firmato) firmati++;
 
-                    int puliti, allegati;
-                    xml = Documenti.Ripulisci(xml, out puliti, out allegati);
-                    if (puliti > 0) ripuliti++;
+                    int allegati, firme;
+                    xml = Documenti.Ripulisci(xml, out allegati, out firme);
+                    if (allegati > 0) ripuliti++;
 
                     // The month folder follows the same date used for filtering. By receipt date,
                     // an invoice dated in February but received in March goes into March.
@@ -1126,7 +1126,7 @@ namespace TurboAruba
                     salvati++;
                     Log("  " + Documenti.NomeXml(f.Filename) + "   n. " + f.Numero + " del " + f.DataFattura.ToString("dd/MM/yyyy")
                         + (firmato ? "   [firma rimossa]" : "")
-                        + (puliti > 0 ? "   [" + puliti + " allegat" + (puliti == 1 ? "o" : "i") + " rimoss" + (puliti == 1 ? "o" : "i") + "]" : ""));
+                        + (allegati > 0 ? "   [" + allegati + " allegat" + (allegati == 1 ? "o" : "i") + " rimoss" + (allegati == 1 ? "o" : "i") + "]" : ""));
                 }
                 catch (Exception e)
                 {
@@ -1260,7 +1260,7 @@ namespace TurboAruba
             dotCred.Dock = DockStyle.Left;
             dotCred.TextAlign = ContentAlignment.MiddleLeft;
             dotCred.Font = new Font("Segoe UI", 15f, FontStyle.Bold);
-            dotCred.ForeColor = Color.FromArgb(196, 200, 205);
+            dotCred.ForeColor = ColDotUnknown;
             tip.SetToolTip(dotCred, "Credenziali non ancora verificate.");
             lblEsitoCred = new Label();
             lblEsitoCred.AutoSize = false;
