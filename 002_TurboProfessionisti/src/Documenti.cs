@@ -283,10 +283,10 @@ namespace TurboProfessionisti
 		{
 			// Nodes are gathered first and removed afterwards, since removing them while walking
 			// ChildNodes would change the list being walked.
-			List<XmlNode> da = new List<XmlNode>();
-			TuttiPerNome(doc.DocumentElement, nomeLocale, da);
+			List<XmlNode> daRimuovere = new List<XmlNode>();
+			TuttiPerNome(doc.DocumentElement, nomeLocale, daRimuovere);
 			int n = 0;
-			foreach (XmlNode nodo in da)
+			foreach (XmlNode nodo in daRimuovere)
 			{
 				// A node inside one already removed still has its parent, so it is removed from
 				// the detached branch and counted too.

@@ -17,7 +17,7 @@ namespace TurboProfessionisti
             try
             {
                 ServicePointManager.SecurityProtocol =
-                    SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+                    SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch
             {
@@ -103,7 +103,7 @@ namespace TurboProfessionisti
             try
             {
                 ServicePointManager.SecurityProtocol =
-                    SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+                    SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch
             {
