@@ -113,10 +113,10 @@ namespace TurboProfessionisti
             lblSub.AutoSize = true;
             lblSub.Location = new Point(21, 45);
 
-            Panel boxUscita = new Panel();
-            boxUscita.Dock = DockStyle.Right;
-            boxUscita.Width = 200;
-            boxUscita.BackColor = ColAccent;
+            Panel boxStrumenti = new Panel();
+            boxStrumenti.Dock = DockStyle.Right;
+            boxStrumenti.Width = 200;
+            boxStrumenti.BackColor = ColAccent;
 
             this.btnVerificaHeader = new Button();
             this.btnVerificaHeader.Text = "V E R I F I C A";
@@ -126,10 +126,10 @@ namespace TurboProfessionisti
             this.tip.SetToolTip(this.btnVerificaHeader,
                 "Prova le credenziali contro l'HUB, senza scaricare ne' inviare nulla.\r\nPallino verde = credenziali accettate   rosso = rifiutate\r\nambra = campi incompleti, oppure HUB irraggiungibile");
 
-            boxUscita.Controls.Add(this.btnVerificaHeader);
+            boxStrumenti.Controls.Add(this.btnVerificaHeader);
             header.Controls.Add(lblTitle);
             header.Controls.Add(lblSub);
-            header.Controls.Add(boxUscita);
+            header.Controls.Add(boxStrumenti);
 
             footerPanel = new Panel();
             footerPanel.Dock = DockStyle.Bottom;
@@ -275,20 +275,20 @@ namespace TurboProfessionisti
             inner.Padding = new Padding(18, 14, 18, 14);
             inner.BackColor = Color.White;
 
-            Label ti = new Label();
-            ti.Text = titolo;
-            ti.Dock = DockStyle.Top;
-            ti.Height = 32;
-            ti.Font = new Font("Segoe UI", 12f, FontStyle.Bold);
-            ti.ForeColor = ColAccent;
+            Label lblTitolo = new Label();
+            lblTitolo.Text = titolo;
+            lblTitolo.Dock = DockStyle.Top;
+            lblTitolo.Height = 32;
+            lblTitolo.Font = new Font("Segoe UI", 12f, FontStyle.Bold);
+            lblTitolo.ForeColor = ColAccent;
 
-            Label def = new Label();
-            def.Text = testo;
-            def.Dock = DockStyle.Fill;
-            def.ForeColor = ColTestoNota;
+            Label lblTesto = new Label();
+            lblTesto.Text = testo;
+            lblTesto.Dock = DockStyle.Fill;
+            lblTesto.ForeColor = ColTestoNota;
 
-            inner.Controls.Add(def);
-            inner.Controls.Add(ti);
+            inner.Controls.Add(lblTesto);
+            inner.Controls.Add(lblTitolo);
             border.Controls.Add(inner);
             outer.Controls.Add(border);
             return outer;
@@ -408,10 +408,10 @@ namespace TurboProfessionisti
             t.SetColumnSpan(trasf, 3);
             r++;
 
-            Panel escBox = new Panel();
-            escBox.Dock = DockStyle.Fill;
-            escBox.Height = 34;
-            escBox.Margin = new Padding(4, 6, 4, 0);
+            Panel boxEsito = new Panel();
+            boxEsito.Dock = DockStyle.Fill;
+            boxEsito.Height = 34;
+            boxEsito.Margin = new Padding(4, 6, 4, 0);
             dotDown = new Label();
             dotDown.Text = "●";
             dotDown.AutoSize = false;
@@ -426,10 +426,10 @@ namespace TurboProfessionisti
             lblEsitoDown.Dock = DockStyle.Fill;
             lblEsitoDown.TextAlign = ContentAlignment.MiddleLeft;
             lblEsitoDown.ForeColor = ColTestoTenue;
-            escBox.Controls.Add(lblEsitoDown);
-            escBox.Controls.Add(dotDown);
-            t.Controls.Add(escBox, 0, r);
-            t.SetColumnSpan(escBox, 3);
+            boxEsito.Controls.Add(lblEsitoDown);
+            boxEsito.Controls.Add(dotDown);
+            t.Controls.Add(boxEsito, 0, r);
+            t.SetColumnSpan(boxEsito, 3);
             r++;
 
             lblDestinazione = new Label();
@@ -622,52 +622,49 @@ namespace TurboProfessionisti
             // calls. Every change to the interface goes through Chiama or Log.
             Thread t = new Thread(delegate()
             {
-                string copia;
+                string riepilogo;
                 bool ok = false;
                 int quante = 0, perse = 0;
 
-                Hub.Esito a1 = Hub.AssicuraToken(db, utente, password, new Action<string>(Log));
-                if (!a1.Ok) copia = a1.Messaggio;
+                Hub.Esito tok = Hub.AssicuraToken(db, utente, password, Log);
+                if (!tok.Ok) riepilogo = tok.Messaggio;
                 else
                 {
-                    Hub.Scarico giro = Hub.Download(a1.Token, da, a, perRicezione, new Action<string>(Log));
-                    if (!giro.Ok) copia = giro.Messaggio;
+                    Hub.Scarico scarico = Hub.Download(tok.Token, da, a, perRicezione, Log);
+                    if (!scarico.Ok) riepilogo = scarico.Messaggio;
                     else
                     {
-                        List<string> elenco = ricevute ? giro.Ricevute : giro.Inviate;
-                        Log("  L'HUB ha risposto: " + giro.Messaggio);
+                        List<string> elenco = ricevute ? scarico.Ricevute : scarico.Inviate;
+                        Log("  L'HUB ha risposto: " + scarico.Messaggio);
                         // Writing happens on the worker thread. Deposita logs each file through
                         // Log, which is safe to call from any thread.
                         quante = Deposita(elenco, ricevute, out perse);
                         ok = true;
-                        copia = quante + (quante == 1 ? " fattura scritta" : " fatture scritte");
-                        if (perse > 0) copia += ", " + perse + (perse == 1 ? " non leggibile" : " non leggibili");
+                        riepilogo = quante + (quante == 1 ? " fattura scritta" : " fatture scritte");
+                        if (perse > 0) riepilogo += ", " + perse + (perse == 1 ? " non leggibile" : " non leggibili");
                         // With an empty list this message replaces "0 fatture scritte", while the
                         // result still counts as a success with a green dot.
                         if (elenco.Count == 0)
-                            copia = "Nessuna fattura " + (ricevute ? "ricevuta" : "emessa") + " nel periodo.";
+                            riepilogo = "Nessuna fattura " + (ricevute ? "ricevuta" : "emessa") + " nel periodo.";
                     }
                 }
 
-                // The values are copied into fresh locals before being handed to the UI thread.
-                // The delegate then reads values that no longer change after this point.
-                string c = copia; bool o = ok; int q = quante; int x = perse;
                 Chiama(delegate
                 {
                     scaricoInCorso = false;
                     SetBusy(false, "");
-                    if (o)
+                    if (ok)
                     {
                         // Even one unreadable document turns the result amber, even though the
                         // download itself succeeded.
-                        SegnalaDownload(c, x > 0 ? ColRestore : ColTestoNota, x > 0 ? ColDotHalf : ColDotOn);
-                        Log("=== Scarico concluso: " + c + " ===");
-                        if (q > 0) Log("I file sono in " + Documenti.CartellaRadice + "\\<partita IVA>\\...");
+                        SegnalaDownload(riepilogo, perse > 0 ? ColRestore : ColTestoNota, perse > 0 ? ColDotHalf : ColDotOn);
+                        Log("=== Scarico concluso: " + riepilogo + " ===");
+                        if (quante > 0) Log("I file sono in " + Documenti.CartellaRadice + "\\<partita IVA>\\...");
                     }
                     else
                     {
-                        SegnalaDownload(c, Color.Firebrick, ColDotOff);
-                        Log("=== Scarico non riuscito: " + c + " ===");
+                        SegnalaDownload(riepilogo, Color.Firebrick, ColDotOff);
+                        Log("=== Scarico non riuscito: " + riepilogo + " ===");
                     }
                     Log(new string('-', 90));
                 });
@@ -692,19 +689,19 @@ namespace TurboProfessionisti
                 numero++;
                 try
                 {
-                    Documenti.Intestazione t = Documenti.LeggiIntestazione(xml);
-                    int righeAllegati, firme;
-                    byte[] bytes = Documenti.Ripulisci(xml, out righeAllegati, out firme);
+                    Documenti.Intestazione intestazione = Documenti.LeggiIntestazione(xml);
+                    int allegati, firme;
+                    byte[] bytes = Documenti.Ripulisci(xml, out allegati, out firme);
                     string cartella = Documenti.Cartella();
                     // The folder is checked again for each file in case it was removed while the
                     // loop was running.
                     if (!Directory.Exists(cartella)) Directory.CreateDirectory(cartella);
-                    string nome = Documenti.NomeFile(t, ricevute, numero);
+                    string nome = Documenti.NomeFile(intestazione, ricevute, numero);
                     string percorso = Path.Combine(cartella, nome);
                     File.WriteAllBytes(percorso, bytes);
                     fatte++;
-                    Log("  " + nome + (righeAllegati > 0 || firme > 0
-                        ? "   (tolti " + righeAllegati + " allegati, " + firme + " firme)" : ""));
+                    Log("  " + nome + (allegati > 0 || firme > 0
+                        ? "   (tolti " + allegati + " allegati, " + firme + " firme)" : ""));
                 }
                 catch (Exception ex)
                 {
@@ -808,7 +805,7 @@ namespace TurboProfessionisti
             btnTrasmesse.Click += delegate { ApriFattureTrasmesse(); };
             this.tip.SetToolTip(btnTrasmesse,
                 "Apre nel browser l'elenco delle fatture emesse sul portale,\r\nnegli ultimi " +
-                2 + " mesi. Le credenziali dei Parametri\r\nviaggiano nell'indirizzo: non c'e' nessun accesso da fare.");
+                Hub.MesiIndietro + " mesi. Le credenziali dei Parametri\r\nviaggiano nell'indirizzo: non c'e' nessun accesso da fare.");
             barra.Controls.Add(btnTrasmesse);
 
             // Modo di visualizzazione dell'elenco
@@ -840,9 +837,9 @@ namespace TurboProfessionisti
             vista.Controls.Add(radVistaCliente);
 
             // Riga di stato dell'invio
-            Panel esc = new Panel();
-            esc.Dock = DockStyle.Top;
-            esc.Height = 34;
+            Panel boxEsito = new Panel();
+            boxEsito.Dock = DockStyle.Top;
+            boxEsito.Height = 34;
             dotInvio = new Label();
             dotInvio.Text = "●";
             dotInvio.AutoSize = false;
@@ -857,12 +854,12 @@ namespace TurboProfessionisti
             lblEsitoInvio.Dock = DockStyle.Fill;
             lblEsitoInvio.TextAlign = ContentAlignment.MiddleLeft;
             lblEsitoInvio.ForeColor = ColTestoTenue;
-            esc.Controls.Add(lblEsitoInvio);
-            esc.Controls.Add(dotInvio);
+            boxEsito.Controls.Add(lblEsitoInvio);
+            boxEsito.Controls.Add(dotInvio);
 
             // Docked at the top in reverse order: intro ends up at the top and the status row at
             // the bottom of the panel.
-            top.Controls.Add(esc);
+            top.Controls.Add(boxEsito);
             top.Controls.Add(vista);
             top.Controls.Add(barra);
             top.Controls.Add(lblCartella);
@@ -1071,7 +1068,7 @@ namespace TurboProfessionisti
 
                     // Prima di ogni fattura ci si assicura di avere un token valido;
                     // se non si ottiene, l'invio si ferma qui.
-                    Hub.Esito tok = Hub.AssicuraToken(db, utente, password, new Action<string>(Log));
+                    Hub.Esito tok = Hub.AssicuraToken(db, utente, password, Log);
                     if (!tok.Ok)
                     {
                         interrotto = tok.Messaggio;
@@ -1087,7 +1084,7 @@ namespace TurboProfessionisti
                     Hub.Esito e;
                     // Reading the file is inside the try. A file that has disappeared or is locked
                     // becomes a rejection of that invoice and does not stop the batch.
-                    try { e = Hub.Upload(tok.Token, Cartella.Byte(f.Percorso), new Action<string>(Log)); }
+                    try { e = Hub.Upload(tok.Token, Cartella.Byte(f.Percorso), Log); }
                     catch (Exception ex) { e = new Hub.Esito(); e.Ok = false; e.Messaggio = "File non leggibile: " + ex.Message; }
 
                     if (e.Ok)
@@ -1120,16 +1117,12 @@ namespace TurboProfessionisti
                     }
                 }
 
-                // The counters are frozen here for the same reason: the delegate runs later on the
-                // UI thread.
-                int f0 = fatte, r0 = rifiutate, s0 = saltate;
-                string err = interrotto;
                 Chiama(delegate
                 {
                     invioInCorso = false;
                     SetBusy(false, "");
                     radVistaFile.Enabled = radVistaCliente.Enabled = true;
-                    ConcludiTrasmissione(f0, r0, s0, err);
+                    ConcludiTrasmissione(fatte, rifiutate, saltate, interrotto);
                 });
             });
             t.IsBackground = true;
@@ -1204,7 +1197,7 @@ namespace TurboProfessionisti
             if (this.IsDisposed || !this.IsHandleCreated) return;
             // When already on the UI thread the action runs at once. From a worker it is queued
             // and does not wait for completion.
-            try { if (this.InvokeRequired) this.BeginInvoke((Delegate)azione); else azione(); }
+            try { if (this.InvokeRequired) this.BeginInvoke(azione); else azione(); }
             catch (ObjectDisposedException) { }
             catch (InvalidOperationException) { }
         }
@@ -1234,18 +1227,18 @@ namespace TurboProfessionisti
                 Log("Svuota cartella: annullato dall'utente.");
                 return;
             }
-            int rim; bool cestino;
-            int tolti = Cartella.Svuota(CartellaFattureEmesse, out rim, out cestino);
+            int nonRimossi; bool cestino;
+            int tolti = Cartella.Svuota(CartellaFattureEmesse, out nonRimossi, out cestino);
             // The returned flag reports whether the files went to the recycle bin or were deleted
             // permanently. The message changes to match.
             string dove = cestino ? "nel cestino" : "definitivamente (cestino non disponibile)";
             string esito = tolti + (tolti == 1 ? " file tolto " : " file tolti ") + dove;
-            if (rim > 0) esito += ", " + rim + (rim == 1 ? " non rimosso" : " non rimossi");
+            if (nonRimossi > 0) esito += ", " + nonRimossi + (nonRimossi == 1 ? " non rimosso" : " non rimossi");
             Log("Svuota cartella: " + esito + " da " + CartellaFattureEmesse + ".");
             // The list is refreshed before the outcome is set, because AggiornaElencoInvio
             // overwrites the status line with its own message.
             AggiornaElencoInvio(false);
-            SegnalaInvio(esito + ".", rim > 0 ? ColRestore : ColTestoNota, rim > 0 ? ColDotHalf : ColDotOn);
+            SegnalaInvio(esito + ".", nonRimossi > 0 ? ColRestore : ColTestoNota, nonRimossi > 0 ? ColDotHalf : ColDotOn);
         }
 
         private void ApriCartella(string cartella)
@@ -1354,10 +1347,10 @@ namespace TurboProfessionisti
             t.SetColumnSpan(operaz, 3);
             r++;
 
-            Panel esc = new Panel();
-            esc.Dock = DockStyle.Fill;
-            esc.Height = 34;
-            esc.Margin = new Padding(4, 6, 4, 0);
+            Panel boxEsito = new Panel();
+            boxEsito.Dock = DockStyle.Fill;
+            boxEsito.Height = 34;
+            boxEsito.Margin = new Padding(4, 6, 4, 0);
             dotParam = new Label();
             dotParam.Text = "●";
             dotParam.AutoSize = false;
@@ -1372,10 +1365,10 @@ namespace TurboProfessionisti
             lblEsitoParam.Dock = DockStyle.Fill;
             lblEsitoParam.TextAlign = ContentAlignment.MiddleLeft;
             lblEsitoParam.ForeColor = ColTestoTenue;
-            esc.Controls.Add(lblEsitoParam);
-            esc.Controls.Add(dotParam);
-            t.Controls.Add(esc, 0, r);
-            t.SetColumnSpan(esc, 3);
+            boxEsito.Controls.Add(lblEsitoParam);
+            boxEsito.Controls.Add(dotParam);
+            t.Controls.Add(boxEsito, 0, r);
+            t.SetColumnSpan(boxEsito, 3);
             r++;
 
             Label lblFonte = new Label();
@@ -1505,28 +1498,26 @@ namespace TurboProfessionisti
                 if (Hub.TokenValido(db, utente, password))
                 {
                     riusato = true;
-                    e = Hub.Verifica(Hub.Token, new Action<string>(Log));
+                    e = Hub.Verifica(Hub.Token, Log);
                 }
                 else
                 {
                     riusato = false;
-                    e = Hub.Autentica(db, utente, password, new Action<string>(Log));
+                    e = Hub.Autentica(db, utente, password, Log);
                 }
 
-                Hub.Esito copia = e;
-                bool riuso = riusato;
                 Chiama(delegate
                 {
                     verificaInCorso = false;
                     SetBusy(false, "");
-                    Log(copia.Ok
-                        ? "=== Verifica riuscita: " + (riuso ? "token gia' in corso di validita', confermato dall'HUB." : "l'HUB ha rilasciato il token.") + " ==="
-                        : (copia.Temporaneo ? "=== Verifica rimandata: " : "=== Verifica NON riuscita: ") + copia.Messaggio + " ===");
+                    Log(e.Ok
+                        ? "=== Verifica riuscita: " + (riusato ? "token gia' in corso di validita', confermato dall'HUB." : "l'HUB ha rilasciato il token.") + " ==="
+                        : (e.Temporaneo ? "=== Verifica rimandata: " : "=== Verifica NON riuscita: ") + e.Messaggio + " ===");
                     Log(new string('-', 90));
                     // The callback receives the result on the UI thread, after the busy state has
                     // been cleared. It may therefore start a new operation that calls SetBusy
                     // itself.
-                    poi(copia);
+                    poi(e);
                 });
             });
             t.IsBackground = true;
@@ -1585,9 +1576,9 @@ namespace TurboProfessionisti
             }
 
             DateTime oggi = DateTime.Today;
-            // AddMonths(-2) keeps the day of the month where it exists. Example: from 31/05 it
-            // goes back to 31/03, and from 30/04 to 28/02 or 29/02.
-            DateTime inizio = oggi.AddMonths(-2);
+            // AddMonths keeps the day of the month where it exists. Example: two months back
+            // from 31/05 is 31/03, and from 30/04 it is 28/02 or 29/02.
+            DateTime inizio = oggi.AddMonths(-Hub.MesiIndietro);
             // The address also contains the password. Only the version returned by
             // Hub.SenzaPassword is written to the log.
             string indirizzo = Hub.IndirizzoElenco(db, utente, password, inizio, oggi);
@@ -1605,16 +1596,16 @@ namespace TurboProfessionisti
             if (string.IsNullOrEmpty(indirizzo)) return;
             // The address without the password is computed before trying to open the page, so the
             // error message never shows the password either.
-            string senza = Hub.SenzaPassword(indirizzo);
+            string senzaPassword = Hub.SenzaPassword(indirizzo);
             try
             {
                 // When ApriPaginaCon is set, it replaces the system browser for every page opened
                 // by the form.
                 if (ApriPaginaCon != null) ApriPaginaCon(indirizzo);
                 else Process.Start(indirizzo);
-                Log("Aperta la pagina " + senza);
+                Log("Aperta la pagina " + senzaPassword);
             }
-            catch (Exception ex) { Log("Impossibile aprire " + senza + ": " + ex.Message); }
+            catch (Exception ex) { Log("Impossibile aprire " + senzaPassword + ": " + ex.Message); }
         }
 
         /// Apre in Esplora risorse la cartella dove vive l'applicazione.
@@ -1707,7 +1698,7 @@ namespace TurboProfessionisti
                 if (!this.IsHandleCreated) { Sys.AppendLogFile(text); return; }
                 // BeginInvoke does not wait, so a background thread is never blocked by the UI.
                 // Messages queued from one thread are appended in the order they were sent.
-                try { txtLog.BeginInvoke((Delegate)new Action<string>(Log), new object[] { text }); }
+                try { txtLog.BeginInvoke(new Action<string>(Log), new object[] { text }); }
                 catch (ObjectDisposedException) { Sys.AppendLogFile(text); }
                 catch (InvalidOperationException) { Sys.AppendLogFile(text); }
                 return;
