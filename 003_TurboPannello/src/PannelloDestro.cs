@@ -401,10 +401,10 @@ namespace TurboPannello
             testa.Controls.Add(intestazione);
 
             // ---- Intestazione blu, come quella del gestionale ----
-            Panel intestazione2 = new Panel();
-            intestazione2.Dock = DockStyle.Top;
-            intestazione2.Height = 74;
-            intestazione2.BackColor = ColAccent;
+            Panel intestazioneBlu = new Panel();
+            intestazioneBlu.Dock = DockStyle.Top;
+            intestazioneBlu.Height = 74;
+            intestazioneBlu.BackColor = ColAccent;
 
             Label titolo = new Label();
             titolo.Text = Text;
@@ -438,9 +438,9 @@ namespace TurboPannello
             btnStampa.Click += (mittente, e) => Stampa();
             comandi.Controls.Add(btnStampa);
 
-            intestazione2.Controls.Add(titolo);
-            intestazione2.Controls.Add(spiegazione);
-            intestazione2.Controls.Add(comandi);
+            intestazioneBlu.Controls.Add(titolo);
+            intestazioneBlu.Controls.Add(spiegazione);
+            intestazioneBlu.Controls.Add(comandi);
 
             Panel piede = new Panel();
             piede.Dock = DockStyle.Bottom;
@@ -503,8 +503,8 @@ namespace TurboPannello
             TabPage paginaLayout = NuovaScheda("LAYOUT");
             paginaLayout.Controls.Add(CostruisciLayout());
 
-            TabPage scheda = NuovaScheda("LOGO");
-            scheda.Controls.Add(CostruisciLogo());
+            TabPage paginaLogo = NuovaScheda("LOGO");
+            paginaLogo.Controls.Add(CostruisciLogo());
 
             schede = new TabControl();
             schede.Dock = DockStyle.Fill;
@@ -512,7 +512,7 @@ namespace TurboPannello
             schede.TabPages.Add(paginaFattura);
             schede.TabPages.Add(pagFiltri);
             schede.TabPages.Add(paginaLayout);
-            schede.TabPages.Add(scheda);
+            schede.TabPages.Add(paginaLogo);
             schede.SelectedIndex = 0;
 
             // I filtri si fanno a pieno formato: la griglia delle fatture
@@ -528,7 +528,7 @@ namespace TurboPannello
 
             Controls.Add(schede);
             Controls.Add(piede);
-            Controls.Add(intestazione2);
+            Controls.Add(intestazioneBlu);
         }
 
         // Testo al centro del riquadro, in verticale.
@@ -578,13 +578,13 @@ namespace TurboPannello
             foglio.Padding = new Padding(16, 12, 16, 8);
             foglio.BackColor = ColBg;
 
-            TableLayoutPanel griglia = new TableLayoutPanel();
-            griglia.Dock = DockStyle.Top;
-            griglia.AutoSize = true;
-            griglia.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            griglia.ColumnCount = 2;
-            griglia.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
-            griglia.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            TableLayoutPanel campi = new TableLayoutPanel();
+            campi.Dock = DockStyle.Top;
+            campi.AutoSize = true;
+            campi.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            campi.ColumnCount = 2;
+            campi.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
+            campi.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
             int riga = 0;
 
@@ -597,31 +597,31 @@ namespace TurboPannello
             nota.Height = 56;
             nota.Margin = new Padding(4, 0, 4, 10);
             nota.ForeColor = Color.FromArgb(60, 60, 60);
-            griglia.Controls.Add(nota, 0, riga);
-            griglia.SetColumnSpan(nota, 2);
+            campi.Controls.Add(nota, 0, riga);
+            campi.SetColumnSpan(nota, 2);
             riga++;
 
             lblCedente = Etichetta("Cedente");
-            griglia.Controls.Add(lblCedente, 0, riga);
+            campi.Controls.Add(lblCedente, 0, riga);
             cmbCedente = CampoScelta();
             cmbCedente.TextChanged += (mittente, e) =>
                 FiltraCasella(cmbCedente, cedentiTrovati);
             suggerimento.SetToolTip(cmbCedente,
                 "Si puo' scegliere dall'elenco oppure digitare una parte del nome\r\n" +
                 "o della partita IVA: l'elenco si stringe mentre si scrive.");
-            griglia.Controls.Add(cmbCedente, 1, riga);
+            campi.Controls.Add(cmbCedente, 1, riga);
             riga++;
 
             lblCessionario = Etichetta("Cessionario");
-            griglia.Controls.Add(lblCessionario, 0, riga);
+            campi.Controls.Add(lblCessionario, 0, riga);
             cmbCessionario = CampoScelta();
             cmbCessionario.TextChanged += (mittente, e) =>
                 FiltraCasella(cmbCessionario, cessionariTrovati);
             suggerimento.SetToolTip(cmbCessionario, suggerimento.GetToolTip(cmbCedente));
-            griglia.Controls.Add(cmbCessionario, 1, riga);
+            campi.Controls.Add(cmbCessionario, 1, riga);
             riga++;
 
-            griglia.Controls.Add(Etichetta("Data fattura"), 0, riga);
+            campi.Controls.Add(Etichetta("Data fattura"), 0, riga);
             Panel intervallo = new Panel();
             intervallo.Dock = DockStyle.Fill;
             intervallo.Height = 30;
@@ -646,7 +646,7 @@ namespace TurboPannello
             cmbAnno.DropDownStyle = ComboBoxStyle.DropDownList;
             cmbAnno.Location = new Point(22, 3);
             cmbAnno.Width = 90;
-            cmbAnno.BackColor = System.Drawing.Color.White;
+            cmbAnno.BackColor = Color.White;
             cmbAnno.SelectedIndexChanged += (mittente, e) => PeriodoScelto();
             suggerimento.SetToolTip(cmbAnno,
                 "Scegliendo un anno, le due date si portano ai suoi estremi.\r\n" +
@@ -656,7 +656,7 @@ namespace TurboPannello
             cmbMese.DropDownStyle = ComboBoxStyle.DropDownList;
             cmbMese.Location = new Point(118, 3);
             cmbMese.Width = 130;
-            cmbMese.BackColor = System.Drawing.Color.White;
+            cmbMese.BackColor = Color.White;
             foreach (Periodo p in PeriodiDellAnno())
                 cmbMese.Items.Add(p);
             cmbMese.SelectedIndex = 0;
@@ -685,10 +685,10 @@ namespace TurboPannello
             intervallo.Controls.Add(lblAl);
             intervallo.Controls.Add(dtpA);
             RiempiAnni();
-            griglia.Controls.Add(intervallo, 1, riga);
+            campi.Controls.Add(intervallo, 1, riga);
             riga++;
 
-            griglia.Controls.Add(Etichetta("Testo contenuto"), 0, riga);
+            campi.Controls.Add(Etichetta("Testo contenuto"), 0, riga);
             txtTesto = new TextBox();
             txtTesto.Dock = DockStyle.Fill;
             txtTesto.Margin = new Padding(4, 4, 4, 4);
@@ -696,7 +696,7 @@ namespace TurboPannello
             suggerimento.SetToolTip(txtTesto,
                 "Cerca fra i valori del documento: denominazioni, descrizioni,\r\n" +
                 "causali. Non distingue maiuscole e minuscole.");
-            griglia.Controls.Add(txtTesto, 1, riga);
+            campi.Controls.Add(txtTesto, 1, riga);
             riga++;
 
             Panel pulsanti = new Panel();
@@ -724,8 +724,8 @@ namespace TurboPannello
             btnAzzera.Click += (mittente, e) => AzzeraFiltri();
             pulsanti.Controls.Add(btnAzzera);
 
-            griglia.Controls.Add(pulsanti, 0, riga);
-            griglia.SetColumnSpan(pulsanti, 2);
+            campi.Controls.Add(pulsanti, 0, riga);
+            campi.SetColumnSpan(pulsanti, 2);
             riga++;
 
             lblEsitoFiltri = new Label();
@@ -734,12 +734,12 @@ namespace TurboPannello
             lblEsitoFiltri.Height = 26;
             lblEsitoFiltri.Margin = new Padding(4, 4, 4, 0);
             lblEsitoFiltri.ForeColor = ColTenue;
-            griglia.Controls.Add(lblEsitoFiltri, 0, riga);
-            griglia.SetColumnSpan(lblEsitoFiltri, 2);
+            campi.Controls.Add(lblEsitoFiltri, 0, riga);
+            campi.SetColumnSpan(lblEsitoFiltri, 2);
 
-            this.griglia = CostruisciGriglia();
-            foglio.Controls.Add(this.griglia);
+            griglia = CostruisciGriglia();
             foglio.Controls.Add(griglia);
+            foglio.Controls.Add(campi);
             AggiornaPeriodo();
 
             return foglio;
@@ -981,7 +981,7 @@ namespace TurboPannello
                 string cerca = testo.Trim() == "(tutti)" ? "" : testo;
                 // Clearing Items wipes the typed text and caret. Both are saved here and restored
                 // after the list is refilled.
-                int attesa = casella.SelectionStart;
+                int cursore = casella.SelectionStart;
 
                 casella.BeginUpdate();
                 casella.Items.Clear();
@@ -993,7 +993,7 @@ namespace TurboPannello
                 casella.EndUpdate();
 
                 casella.Text = testo;
-                casella.SelectionStart = attesa;
+                casella.SelectionStart = cursore;
                 casella.SelectionLength = 0;
                 // The list opens only when something is typed and at least one subject matches
                 // besides "(tutti)".
@@ -1556,24 +1556,24 @@ namespace TurboPannello
         // senza la parola FoglioStile davanti.
         List<Foglio> FogliDisponibili()
         {
-            List<Foglio> foglioArte = new List<Foglio>();
+            List<Foglio> fogli = new List<Foglio>();
             string[] percorsi;
             try { percorsi = Directory.GetFiles(Application.StartupPath, "*.xsl"); }
-            catch { return foglioArte; }
+            catch { return fogli; }
 
             Array.Sort(percorsi, StringComparer.OrdinalIgnoreCase);
             foreach (string p in percorsi)
-                foglioArte.Add(new Foglio(NomeLeggibile(Path.GetFileName(p)), p));
+                fogli.Add(new Foglio(NomeLeggibile(Path.GetFileName(p)), p));
 
-            foglioArte.Sort(delegate(Foglio a, Foglio b)
+            fogli.Sort(delegate(Foglio a, Foglio b)
             {
-                bool fataRa = Predefinito(a.Percorso);
+                bool aPredefinito = Predefinito(a.Percorso);
                 // The default stylesheet always sorts before every other. The rest follow by
                 // displayed name, ignoring case.
-                if (fataRa != Predefinito(b.Percorso)) return fataRa ? -1 : 1;
+                if (aPredefinito != Predefinito(b.Percorso)) return aPredefinito ? -1 : 1;
                 return String.Compare(a.Nome, b.Nome, StringComparison.CurrentCultureIgnoreCase);
             });
-            return foglioArte;
+            return fogli;
         }
 
         static bool Predefinito(string percorso)
@@ -1851,15 +1851,15 @@ namespace TurboPannello
                     return;
                 }
 
-                string tentativo = Path.Combine(Path.GetTempPath(), "anteprima_fatture_tutte.html");
-                File.WriteAllText(tentativo, pagina, new UTF8Encoding(false));
+                string paginaTutte = Path.Combine(Path.GetTempPath(), "anteprima_fatture_tutte.html");
+                File.WriteAllText(paginaTutte, pagina, new UTF8Encoding(false));
 
                 stampaInCorso = true;
                 // The handler is attached before Navigate so DocumentCompleted for the combined
                 // page is not missed. It detaches itself first, so later navigations never open
                 // the print dialog again.
                 visualizzatore.DocumentCompleted += QuandoProntoPerStampare;
-                visualizzatore.Navigate(tentativo);
+                visualizzatore.Navigate(paginaTutte);
             }
             catch (Exception ex)
             {
@@ -2174,10 +2174,9 @@ namespace TurboPannello
             this.Cursor = Cursors.WaitCursor;
             lblSpiegazione.Text = "Composizione del PDF in corso...";
 
-            string dove = destinazione;
             Thread giro = new Thread(() =>
             {
-                string errore = ChromeInPdf(chrome, pagina, dove);
+                string errore = ChromeInPdf(chrome, pagina, destinazione);
                 // The callback and the control updates run on the UI thread through Riporta.
                 Riporta(() =>
                 {
@@ -2185,7 +2184,7 @@ namespace TurboPannello
                     pdfInCorso = false;
                     btnPdf.Enabled = true;
                     btnEmail.Enabled = true;
-                    quandoFinito(errore == null ? dove : null, errore);
+                    quandoFinito(errore == null ? destinazione : null, errore);
                 });
             });
             giro.IsBackground = true;
@@ -2267,8 +2266,8 @@ namespace TurboPannello
                 }
 
                 FileInfo pdf = new FileInfo(destinazione);
-                // Success means a non-empty file exists at the destination. This is why any old
-                // file at that path is deleted beforehand (2027).
+                // Success means a non-empty file exists at the destination. This is why ProduciPdf
+                // deletes any old file at that path beforehand.
                 return pdf.Exists && pdf.Length > 0 ? null : "Chrome non ha prodotto il file.";
             }
             catch (Exception ex) { return ex.Message; }
@@ -2348,10 +2347,10 @@ namespace TurboPannello
                 {
                     try
                     {
-                        using (Microsoft.Win32.RegistryKey tasto = radice.OpenSubKey(chiave))
+                        using (Microsoft.Win32.RegistryKey chiaveAperta = radice.OpenSubKey(chiave))
                         {
-                            if (tasto == null) continue;
-                            object valore = tasto.GetValue("");
+                            if (chiaveAperta == null) continue;
+                            object valore = chiaveAperta.GetValue("");
                             string percorso = valore as string;
                             if (!String.IsNullOrEmpty(percorso) && File.Exists(percorso))
                                 return percorso;
@@ -2546,18 +2545,17 @@ namespace TurboPannello
                 foreach (string percorso in daLeggere)
                 {
                     // A scan for an older folder stops as soon as a new one is started. The same
-                    // generation check on the UI side (2388, 2395) throws away anything it had
-                    // already queued.
+                    // generation check on the UI side (Avanzamento, ScansioneFinita) throws away
+                    // anything it had already queued.
                     if (mia != generazione) return;
                     Scheda s = LeggiScheda(percorso);
                     if (s != null) trovate.Add(s);
                     // Progress is sent once every 25 files so the UI thread is not flooded with
-                    // BeginInvoke calls. The copy into a keeps each lambda's count fixed. Example:
-                    // 60 files give reports at 25 and 50, then the final ScansioneFinita.
-                    if (++fatte % 25 == 0) { int a = fatte; Riporta(() => Avanzamento(mia, a, daLeggere.Count)); }
+                    // BeginInvoke calls. The copy into finora keeps each lambda's count fixed.
+                    // Example: 60 files give reports at 25 and 50, then the final ScansioneFinita.
+                    if (++fatte % 25 == 0) { int finora = fatte; Riporta(() => Avanzamento(mia, finora, daLeggere.Count)); }
                 }
-                List<Scheda> risultato = trovate;
-                Riporta(() => ScansioneFinita(mia, risultato));
+                Riporta(() => ScansioneFinita(mia, trovate));
             });
             giro.IsBackground = true;
             giro.SetApartmentState(ApartmentState.STA);
@@ -2615,10 +2613,10 @@ namespace TurboPannello
                 Scheda s = new Scheda();
                 s.Percorso = percorso;
 
-                XmlNode dati2 = Primo(fattura.DocumentElement, "DatiGeneraliDocumento");
-                if (dati2 != null)
+                XmlNode generali = Primo(fattura.DocumentElement, "DatiGeneraliDocumento");
+                if (generali != null)
                 {
-                    XmlNode dataNodo = Primo(dati2, "Data");
+                    XmlNode dataNodo = Primo(generali, "Data");
                     DateTime data;
                     // Parsed with the invariant culture. An unreadable date stays
                     // DateTime.MinValue and shows as an empty cell.
@@ -2626,7 +2624,7 @@ namespace TurboPannello
                             CultureInfo.InvariantCulture, DateTimeStyles.None, out data))
                         s.Data = data;
 
-                    XmlNode numero = Primo(dati2, "Numero");
+                    XmlNode numero = Primo(generali, "Numero");
                     if (numero != null) s.Numero = numero.InnerText.Trim();
                 }
                 // Each DatiGeneraliDocumento stands for one invoice, so a file with several bodies
@@ -2686,9 +2684,9 @@ namespace TurboPannello
             else
             {
                 XmlNode cognome = Primo(dati, "Cognome");
-                XmlNode altro = Primo(dati, "Nome");
-                if (cognome != null || altro != null)
-                    nome = ((altro == null ? "" : altro.InnerText.Trim()) + " "
+                XmlNode nomeProprio = Primo(dati, "Nome");
+                if (cognome != null || nomeProprio != null)
+                    nome = ((nomeProprio == null ? "" : nomeProprio.InnerText.Trim()) + " "
                           + (cognome == null ? "" : cognome.InnerText.Trim())).Trim();
             }
 
@@ -2742,19 +2740,19 @@ namespace TurboPannello
             SvuotaSoggetti();
 
             Dictionary<string, string> cedenti = new Dictionary<string, string>();
-            Dictionary<string, string> cedentiDue = new Dictionary<string, string>();
+            Dictionary<string, string> cessionari = new Dictionary<string, string>();
             foreach (Scheda s in indiceFatture)
             {
                 // Each subject appears once, the first label found for its key is kept, and an
                 // empty key is never listed.
                 if (s.CedenteChiave.Length > 0 && !cedenti.ContainsKey(s.CedenteChiave))
                     cedenti.Add(s.CedenteChiave, s.CedenteEtichetta);
-                if (s.CessionarioChiave.Length > 0 && !cedentiDue.ContainsKey(s.CessionarioChiave))
-                    cedentiDue.Add(s.CessionarioChiave, s.CessionarioEtichetta);
+                if (s.CessionarioChiave.Length > 0 && !cessionari.ContainsKey(s.CessionarioChiave))
+                    cessionari.Add(s.CessionarioChiave, s.CessionarioEtichetta);
             }
 
             Ordina(cedenti, cedentiTrovati);
-            Ordina(cedentiDue, cessionariTrovati);
+            Ordina(cessionari, cessionariTrovati);
 
             filtroInterno = true;
             try
@@ -2983,19 +2981,19 @@ namespace TurboPannello
                 fattura.XmlResolver = null;
                 using (MemoryStream dati = new MemoryStream(xml)) fattura.Load(dati);
 
-                XmlNode dati2 = Primo(fattura.DocumentElement, "DatiGeneraliDocumento");
-                if (dati2 == null) return;
+                XmlNode generali = Primo(fattura.DocumentElement, "DatiGeneraliDocumento");
+                if (generali == null) return;
 
-                XmlNode numero = Primo(dati2, "Numero");
+                XmlNode numero = Primo(generali, "Numero");
                 if (numero != null) numeroCorrente = numero.InnerText.Trim();
 
-                XmlNode data = Primo(dati2, "Data");
+                XmlNode data = Primo(generali, "Data");
                 if (data != null)
                 {
-                    DateTime andata;
+                    DateTime dataLetta;
                     dataCorrente = DateTime.TryParse(data.InnerText, CultureInfo.InvariantCulture,
-                                                     DateTimeStyles.None, out andata)
-                        ? andata.ToString("dd/MM/yyyy") : data.InnerText.Trim();
+                                                     DateTimeStyles.None, out dataLetta)
+                        ? dataLetta.ToString("dd/MM/yyyy") : data.InnerText.Trim();
                 }
             }
             catch { }
