@@ -44,7 +44,7 @@ namespace Rentator
 			MaximizeBox = false;
 			ShowInTaskbar = false;
 			BackColor = Color.White;
-			Font = new Font("Calibri", 10F);
+			Font = new Font(PannelloUtenti.FONT_NOME, PannelloUtenti.FONT_CORPO);
 			ClientSize = new Size(420, 120);
 
 			stato.Text = "Download dell'aggiornamento in corso...";
@@ -71,8 +71,8 @@ namespace Rentator
 			Controls.Add(barra);
 			Controls.Add(bottoneAnnulla);
 
-			client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(Avanzamento);
-			client.DownloadFileCompleted += new AsyncCompletedEventHandler(Completato);
+			client.DownloadProgressChanged += Avanzamento;
+			client.DownloadFileCompleted += Completato;
 		}
 
 		protected override void OnShown(EventArgs e)

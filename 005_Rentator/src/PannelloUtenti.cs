@@ -755,9 +755,9 @@ namespace Rentator
                     }
                     using (FileStream sorgente = new FileStream(percorso, FileMode.Open,
                                                                 FileAccess.Read, FileShare.ReadWrite))
-                    using (Stream entrata_stream = entrata.Open())
+                    using (Stream flussoVoce = entrata.Open())
                     {
-                        sorgente.CopyTo(entrata_stream);
+                        sorgente.CopyTo(flussoVoce);
                     }
                 }
             }
