@@ -390,7 +390,7 @@ namespace TurboAruba
             cmbAmbito.BackColor = Color.White;
             cmbAmbito.Items.Add("SOLO azienda in linea");
             cmbAmbito.Items.Add("TUTTE le aziende");
-            cmbAmbito.SelectedIndex = 0;
+            cmbAmbito.SelectedIndex = AmbitoAziendaInLinea;
             tip.SetToolTip(cmbAmbito,
                 "SOLO azienda in linea: si lavora sulla partita IVA indicata nei Parametri.\r\n" +
                 "TUTTE le aziende: si lavora su tutte quelle trovate.");
@@ -407,7 +407,7 @@ namespace TurboAruba
             cmbPeriodo.Items.Add("Degli ultimi 2 giorni");
             cmbPeriodo.Items.Add("Degli ultimi 3 giorni");
             cmbPeriodo.Items.Add("Degli ultimi N giorni");
-            cmbPeriodo.SelectedIndex = 0;
+            cmbPeriodo.SelectedIndex = PeriodoOggi;
             cmbPeriodo.SelectedIndexChanged += delegate { AggiornaPeriodo(); };
             tip.SetToolTip(cmbPeriodo,
                 "Quali file considerare, in base a quando sono stati scaricati.\r\n" +
