@@ -308,7 +308,7 @@ namespace TurboPannello
             visualizzatore.ScriptErrorsSuppressed = true;
             visualizzatore.WebBrowserShortcutsEnabled = true;
 
-            // ---- La parte nuova: il percorso e il conteggio -------
+            // ---- Il percorso e il conteggio -------
             testa = new Panel();
             testa.Dock = DockStyle.Top;
             testa.Height = 98;
