@@ -7,6 +7,8 @@ using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Web.Script.Serialization;
 
 namespace TurboAruba {
     /// <summary>Punto di ingresso. Nessun dettaglio tecnico è mostrato all'utente.</summary>
@@ -214,9 +216,9 @@ namespace TurboAruba {
         //  Cartella dei download come la riporta Windows (Known Folder),
         //  reindirizzamenti compresi.
         // ------------------------------------------------------------------
-        [System.Runtime.InteropServices.DllImport("shell32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         static extern int SHGetKnownFolderPath(
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPStruct)] Guid rfid,
+            [MarshalAs(UnmanagedType.LPStruct)] Guid rfid,
             uint dwFlags, IntPtr hToken, out IntPtr ppszPath);
 
         public static string CartellaDownloadPredefinita() {
@@ -226,8 +228,8 @@ namespace TurboAruba {
                 // The call can fail or return nothing. In that case the path falls back to the
                 // Downloads folder under the user profile, ignoring any redirection.
                 if (SHGetKnownFolderPath(download, 0, IntPtr.Zero, out p) == 0 && p != IntPtr.Zero) {
-                    try { return System.Runtime.InteropServices.Marshal.PtrToStringUni(p); }
-                    finally { System.Runtime.InteropServices.Marshal.FreeCoTaskMem(p); }
+                    try { return Marshal.PtrToStringUni(p); }
+                    finally { Marshal.FreeCoTaskMem(p); }
                 }
             } catch { }
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
@@ -708,8 +710,7 @@ namespace TurboAruba {
                                            Action<string> log, out string errore) {
             errore = null;
             List<Fattura> tutte = new List<Fattura>();
-            System.Web.Script.Serialization.JavaScriptSerializer js =
-                new System.Web.Script.Serialization.JavaScriptSerializer();
+            JavaScriptSerializer js = new JavaScriptSerializer();
             // Pages can include Base64 file content, which can exceed the serializer's default
             // length limit.
             js.MaxJsonLength = Int32.MaxValue;
