@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
+using System.Xml;
 using Microsoft.VisualBasic.FileIO;
 
 namespace TurboProfessionisti
@@ -74,20 +75,20 @@ namespace TurboProfessionisti
 		{
 			try
 			{
-				System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+				XmlDocument doc = new XmlDocument();
 				doc.XmlResolver = null;
 				using (FileStream fs = File.OpenRead(x.Percorso))
-				using (System.Xml.XmlReader r = System.Xml.XmlReader.Create(fs, Documenti.ImpostazioniSicure()))
+				using (XmlReader r = XmlReader.Create(fs, Documenti.ImpostazioniSicure()))
 					doc.Load(r);
-				System.Xml.XmlNode cedente = Documenti.PrimoPerNome(doc.DocumentElement, "CedentePrestatore");
+				XmlNode cedente = Documenti.PrimoPerNome(doc.DocumentElement, "CedentePrestatore");
 				x.PartitaIvaCedente = Documenti.CodiceDi(cedente);
-				System.Xml.XmlNode cliente = Documenti.PrimoPerNome(doc.DocumentElement, "CessionarioCommittente");
+				XmlNode cliente = Documenti.PrimoPerNome(doc.DocumentElement, "CessionarioCommittente");
 				x.Cliente = Documenti.NomeDi(cliente);
-				System.Xml.XmlNode generali = Documenti.PrimoPerNome(doc.DocumentElement, "DatiGeneraliDocumento");
+				XmlNode generali = Documenti.PrimoPerNome(doc.DocumentElement, "DatiGeneraliDocumento");
 				// Without DatiGeneraliDocumento, number, date and total stay empty.
 				if (generali == null) return;
-				System.Xml.XmlNode numero = Documenti.PrimoPerNome(generali, "Numero");
-				System.Xml.XmlNode data = Documenti.PrimoPerNome(generali, "Data");
+				XmlNode numero = Documenti.PrimoPerNome(generali, "Numero");
+				XmlNode data = Documenti.PrimoPerNome(generali, "Data");
 				if (numero != null) x.Numero = numero.InnerText.Trim();
 				if (data != null) x.Data = data.InnerText.Trim();
 				// The total is the first body's, the one the number and date come from.
@@ -100,19 +101,19 @@ namespace TurboProfessionisti
 		}
 
 		/// <summary>Totale del documento: se manca ImportoTotaleDocumento si sommano imponibile e imposta di ogni riepilogo.</summary>
-		private static string TotaleDi(System.Xml.XmlNode radice, System.Xml.XmlNode generali)
+		private static string TotaleDi(XmlNode radice, XmlNode generali)
 		{
-			System.Xml.XmlNode tot = Documenti.PrimoPerNome(generali, "ImportoTotaleDocumento");
+			XmlNode tot = Documenti.PrimoPerNome(generali, "ImportoTotaleDocumento");
 			if (tot != null && tot.InnerText.Trim().Length > 0)
 				return tot.InnerText.Trim();
-			List<System.Xml.XmlNode> riepiloghi = new List<System.Xml.XmlNode>();
+			List<XmlNode> riepiloghi = new List<XmlNode>();
 			Documenti.TuttiPerNome(radice, "DatiRiepilogo", riepiloghi);
 			if (riepiloghi.Count == 0) return "";
 			decimal totale = 0;
 			// Stays false unless at least one amount parses, so an empty result is told apart from
 			// a real total of 0.
 			bool trovato = false;
-			foreach (System.Xml.XmlNode riepilogo in riepiloghi)
+			foreach (XmlNode riepilogo in riepiloghi)
 			{
 				totale += Numero(Documenti.PrimoPerNome(riepilogo, "ImponibileImporto"), ref trovato);
 				totale += Numero(Documenti.PrimoPerNome(riepilogo, "Imposta"), ref trovato);
@@ -123,7 +124,7 @@ namespace TurboProfessionisti
 			return totale.ToString(CultureInfo.InvariantCulture);
 		}
 
-		private static decimal Numero(System.Xml.XmlNode nodo, ref bool trovato)
+		private static decimal Numero(XmlNode nodo, ref bool trovato)
 		{
 			if (nodo == null) return 0;
 			decimal valore;
